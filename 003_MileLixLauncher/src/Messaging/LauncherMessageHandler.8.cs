@@ -1,0 +1,6 @@
+namespace MileLix.Launcher.Messaging
+{
+    public partial class LauncherMessageHandler
+    {
+    }
+}
