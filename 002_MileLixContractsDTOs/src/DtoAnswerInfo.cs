@@ -36,6 +36,7 @@ namespace MileLix.Contracts.DTOs
         /// criteria looks like this.
         /// </summary>
         [JsonProperty("filterColumns")] public List<FilterColumnInfo> FilterColumns { get; set; } = new List<FilterColumnInfo>();
+        [JsonProperty("range")] public string Range { get; set; }
     }
 
     /// <summary>Настроенный фильтр одного столбца диапазона или таблицы.</summary>
@@ -467,6 +468,11 @@ namespace MileLix.Contracts.DTOs
         /// One entry per icon threshold. Null for rules that are not icon sets.
         /// </summary>
         [JsonProperty("iconCriteria")] public List<IconCriterionInfo> IconCriteria { get; set; }
+
+        [JsonProperty("address")] public string Address { get; set; }
+        [JsonProperty("formula")] public string Formula { get; set; }
+        /// <summary>Several entries may cover the same range.</summary>
+        [JsonProperty("rules")] public List<ConditionalFormatRuleInfo> Rules { get; set; }
     }
 
     /// <summary>
@@ -549,6 +555,10 @@ namespace MileLix.Contracts.DTOs
         /// Null means the flag was not read, not that it is off.
         /// </summary>
         [JsonProperty("inCellDropdown")] public bool? InCellDropdown { get; set; }
+
+        [JsonProperty("allowBlank")] public bool AllowBlank { get; set; }
+        [JsonProperty("showInputMessage")] public bool ShowInputMessage { get; set; }
+        [JsonProperty("showErrorAlert")] public bool ShowErrorAlert { get; set; }
     }
 
     /// <summary>

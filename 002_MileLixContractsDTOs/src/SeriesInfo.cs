@@ -19,6 +19,9 @@ namespace MileLix.Contracts.DTOs
 
         [JsonProperty("displayEquation")]
         public bool? DisplayEquation { get; set; }
+
+        [JsonProperty("displayRSquared")]
+        public bool? DisplayRSquared { get; set; }
     }
 
     /// <summary>

@@ -23,56 +23,6 @@ namespace MileLix.Contracts.DTOs
     }
 
     /// <summary>
-    /// A conditional format applied to one address. Rules may hold several entries for the same
-    /// range; Formula is kept alongside for single-rule formats.
-    /// </summary>
-    public class ConditionalFormatInfo
-    {
-        [Newtonsoft.Json.JsonProperty("type")]
-        public string Type { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("address")]
-        public string Address { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("formula")]
-        public string Formula { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("rules")]
-        public List<ConditionalFormatRuleInfo> Rules { get; set; }
-    }
-
-    /// <summary>
-    /// Data validation settings for a range. The three booleans default to false when absent from
-    /// the JSON, so a missing flag reads the same as an explicit false.
-    /// </summary>
-    public class DataValidationInfo
-    {
-        [Newtonsoft.Json.JsonProperty("type")]
-        public string Type { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("operator")]
-        public string Operator { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("formula1")]
-        public string Formula1 { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("formula2")]
-        public string Formula2 { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("allowBlank")]
-        public bool AllowBlank { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("showInputMessage")]
-        public bool ShowInputMessage { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("showErrorAlert")]
-        public bool ShowErrorAlert { get; set; }
-
-        [Newtonsoft.Json.JsonProperty("errorStyle")]
-        public string ErrorStyle { get; set; }
-    }
-
-    /// <summary>
     /// A block of cells sharing one number format. Offsets and counts are relative to the inspected
     /// range, with Address giving the same block in A1 form.
     /// </summary>
@@ -200,12 +150,6 @@ namespace MileLix.Contracts.DTOs
 
         [Newtonsoft.Json.JsonProperty("columnsHidden")]
         public bool? ColumnsHidden { get; set; }
-    }
-
-    public class AutoFilterInfo
-    {
-        [Newtonsoft.Json.JsonProperty("range")]
-        public string Range { get; set; }
     }
 
     /// <summary>
