@@ -1,5 +1,4 @@
 using MileLix.Contracts.DTOs;
-using MileLix.Contracts.Exceptions;
 using MileLix.Contracts.Interfaces;
 using System;
 using System.Collections.Generic;

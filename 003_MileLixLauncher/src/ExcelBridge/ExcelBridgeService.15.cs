@@ -51,8 +51,8 @@ namespace MileLix.Launcher.ExcelBridge
                             Type            = MapTrendlineType(TryInt(() => (int)tl.Type)),
                             DisplayEquation = TryBool(() => (bool)tl.DisplayEquation),
                             DisplayRSquared = TryBool(() => (bool)tl.DisplayRSquared),
-                            Order           = TryInt(() => (int)tl.Order),
-                            Period          = TryInt(() => (int)tl.Period)
+                            PolynomialOrder = TryInt(() => (int)tl.Order),
+                            MovingAveragePeriod = TryInt(() => (int)tl.Period)
                         });
                     }
                     finally { ComCleanup.Release(tl); }

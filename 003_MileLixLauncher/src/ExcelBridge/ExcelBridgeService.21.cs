@@ -1,5 +1,4 @@
 using MileLix.Contracts.Interfaces;
-using MileLix.ExamEngine.Core.Models;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace MileLix.Launcher.ExcelBridge

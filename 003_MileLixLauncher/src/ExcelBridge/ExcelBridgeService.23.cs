@@ -1,15 +1,11 @@
 using System;
 using MileLix.Contracts.Interfaces;
-using MileLix.Contracts.Models;
-using MileLix.Launcher.Embed;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace MileLix.Launcher.ExcelBridge
 {
     public partial class ExcelBridgeService : IExcelBridge
     {
-        private const long MaxScanCells = 2000000;
-
         private RegionScan ScanRegion(dynamic ws)
         {
             // Named tables first.

@@ -6,11 +6,6 @@ using Newtonsoft.Json;
 using Excel = Microsoft.Office.Interop.Excel;
 using MileLix.Contracts.Interfaces;
 using MileLix.Contracts.DTOs;
-using MileLix.ExamEngine.Core;
-using MileLix.ExamEngine.Core.Protection;
-using MileLix.ExamEngine.Core.Submission;
-using MileLix.ExamEngine.Core.Data;
-using MileLix.Contracts.Models;
 
 namespace MileLix.Launcher.ExcelBridge
 {

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using MileLix.Contracts;
 using MileLix.Contracts.DTOs;
 using MileLix.Contracts.Interfaces;
-using MileLix.ExamEngine.Core;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace MileLix.Launcher.ExcelBridge

@@ -8,8 +8,6 @@ namespace MileLix.Launcher.ExcelBridge
     /// </summary>
     public partial class ExcelBridgeService : IExcelBridge
     {
-        private dynamic App { get; }
-
         public string GetTableDataRange(string worksheet, string tableName)
         {
             dynamic wb = null, ws = null, los = null, lo = null, body = null;

@@ -1,6 +1,4 @@
 using MileLix.Contracts.Interfaces;
-using MileLix.Contracts.Models;
-using MileLix.Contracts.Serialization;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;

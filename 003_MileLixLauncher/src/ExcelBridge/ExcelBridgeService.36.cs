@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MileLix.Contracts.Interfaces;
-using MileLix.ExamEngine.Core.Services;
-using MileLix.Launcher.Diagnostics;
 
 namespace MileLix.Launcher.ExcelBridge
 {

@@ -6,7 +6,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 using MileLix.Contracts;
 using MileLix.Contracts.DTOs;
 using MileLix.Contracts.Interfaces;
-using MileLix.ExamEngine.Core;
 
 namespace MileLix.Launcher.ExcelBridge
 {

@@ -3,7 +3,6 @@ using System.Globalization;
 using Microsoft.Office.Interop.Excel;
 using Excel = Microsoft.Office.Interop.Excel;
 using MileLix.Contracts.Interfaces;
-using MileLix.Contracts.Models;
 using Newtonsoft.Json;
 
 namespace MileLix.Launcher.ExcelBridge

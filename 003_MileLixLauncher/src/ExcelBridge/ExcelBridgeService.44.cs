@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Globalization;
 using MileLix.Contracts.DTOs;
 using MileLix.Contracts.Interfaces;
-using MileLix.Contracts.IPC;
 using MileLix.ExamEngine.Ooxml;
 using Excel = Microsoft.Office.Interop.Excel;
 

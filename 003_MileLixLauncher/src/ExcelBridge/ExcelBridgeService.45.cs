@@ -73,8 +73,8 @@ namespace MileLix.Launcher.ExcelBridge
 
         public bool HasTraceDependents(string worksheet, string cellRef)
         {
-            // trace: false selects dependents rather than precedents.
-            return HasTraceArrow(worksheet, cellRef, trace: false);
+            // towardPrecedent: false selects dependents rather than precedents.
+            return HasTraceArrow(worksheet, cellRef, towardPrecedent: false);
         }
 
         #endregion

@@ -1,6 +1,5 @@
 using System;
 using MileLix.Contracts.Interfaces;
-using MileLix.ExamEngine.Core;
 
 namespace MileLix.Launcher.ExcelBridge
 {

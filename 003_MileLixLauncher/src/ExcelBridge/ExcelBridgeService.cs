@@ -43,7 +43,7 @@ namespace MileLix.Launcher.ExcelBridge
         /// Prefers the typed reference when the cast succeeded; both paths are then used through
         /// dynamic calls.
         /// </summary>
-        private object App { get { return _app != null ? (object)_app : _dynApp; } }
+        private dynamic App { get { return _app != null ? (object)_app : _dynApp; } }
 
         /// <summary>
         /// Name of the workbook this exam project drives (e.g. "Data_Structured_excel.xlsx").

@@ -6,9 +6,6 @@ using System.Linq;
 using MileLix.Contracts;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json.Linq;
-using MileLix.ExamEngine.Core;
-using MileLix.ExamEngine.Core.Interfaces;
-using MileLix.ExamEngine.Core.Models;
 
 namespace MileLix.Launcher.Messaging
 {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using MileLix.Contracts;
 using MileLix.Contracts.Interfaces;
-using MileLix.ExamEngine.Core;
 using Newtonsoft.Json.Linq;
 
 namespace MileLix.Launcher.Messaging

@@ -5,13 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Diagnostics;
-using MileLix.Launcher.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MileLix.ExamEngine.Core.Attempts;
-using MileLix.ExamEngine.Core.Excel;
-using MileLix.ExamEngine.Core.Grading;
-using MileLix.ExamEngine.Core.Launching;
 using WinFormsControl = System.Windows.Forms.Control;
 using WinFormsApplication = System.Windows.Forms.Application;
 

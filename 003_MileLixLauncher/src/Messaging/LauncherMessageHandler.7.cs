@@ -10,8 +10,6 @@ using Microsoft.Web.WebView2.Core;
 using MileLix.Contracts.DTOs;
 using MileLix.Contracts.Interfaces;
 using MileLix.Contracts.Enums;
-using MileLix.Contracts.Messaging;
-using MileLix.Launcher.Bridge;
 using MileLix.ExamEngine.Validators;
 
 namespace MileLix.Launcher.Messaging

@@ -4,9 +4,6 @@ using Newtonsoft.Json;
 using MileLix.Contracts.Interfaces;
 using MileLix.Contracts.Enums;
 using MileLix.Contracts.DTOs;
-using ComValidation = MileLix.ExamEngine.Core.Validation;
-using ComExamLaunch = MileLix.ExamEngine.Core.ExamLaunch;
-using ComExcelAutomation = MileLix.ExamEngine.Core.ExcelAutomation;
 
 namespace MileLix.Launcher.Messaging
 {

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using MileLix.Services.Core;
 using MileLix.Contracts.Interfaces;
 using MileLix.Contracts.Enums;
 using MileLix.Contracts.DTOs;
 using MileLix.ExamEngine.Validators;
-using ComValidation = MileLix.ExamEngine.Core.Validation;
-using ComExamLaunch = MileLix.ExamEngine.Core.ExamLaunch;
-using ComExcelAutomation = MileLix.ExamEngine.Core.ExcelAutomation;
 
 namespace MileLix.Launcher.Messaging
 {

@@ -5,8 +5,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using MileLix.Contracts.Interfaces;
-using MileLix.ExamEngine.Core;
-using MileLix.Launcher.UI.Messages;
 
 namespace MileLix.Launcher.Messaging
 {

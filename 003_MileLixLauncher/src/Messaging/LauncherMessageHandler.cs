@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Threading;
 using MileLix.Contracts.DTOs;
-using MileLix.ExamEngine.Core;
 
 namespace MileLix.Launcher.Messaging
 {
@@ -23,8 +22,8 @@ namespace MileLix.Launcher.Messaging
         private readonly MainForm _mainForm;
         private readonly ContentPackReader _contentReader;
 
-        private object _exam;           // content pack ExamConfig (dynamic)
-        private object[] _projects;     // ProjectConfig[] from exam JSON (dynamic)
+        private dynamic _exam;          // content pack ExamConfig (dynamic)
+        private dynamic[] _projects;    // ProjectConfig[] from exam JSON (dynamic)
         private string _examId;
         private string _examTitle;
         private int _timeLimitSeconds;
