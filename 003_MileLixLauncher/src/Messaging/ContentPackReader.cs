@@ -246,8 +246,8 @@ namespace MileLix.Launcher.Messaging
 
         /// <summary>
         /// Returns the exam object tree with { examId, title, passingScore, maxScore, timeLimitSeconds,
-        /// projects[{ projectId, projectNumber, title, scenario, tasks[{ taskId, taskNumber, title, instruction, domain,
-        /// pointsTotal, difficulty, validators, solution }], templatePath }], domains[{ domainId, name, weight }] }.
+        /// projects[{ id, number, title, scenario, tasks[{ id, number, title, description, domain,
+        /// points, difficulty, validators, solution }], workbookTemplatePath }], domains[{ domainId, name, weight }] }.
         /// The result is cached: a given exam id always resolves to the same tree, and a built tree is never mutated.
         /// </summary>
         public object LoadExam(string examId)
@@ -572,12 +572,12 @@ namespace MileLix.Launcher.Messaging
 
                     tasks.Add(new
                     {
-                        taskId = taskId,
-                        taskNumber = task.Value<int>("taskNumber"),
+                        id = taskId,
+                        number = task.Value<int>("taskNumber"),
                         title = instruction.Length > 60 ? instruction.Substring(0, 57) + "..." : instruction,
-                        instruction = instruction,
+                        description = instruction,
                         domain = task.Value<string>("domain"),
-                        pointsTotal = pointsTotal,
+                        points = pointsTotal,
                         difficulty = task.Value<string>("difficulty"),
                         validators = validators.ToArray(),
                         solution = solution
@@ -589,12 +589,12 @@ namespace MileLix.Launcher.Messaging
 
             return new
             {
-                projectId = projectId,
-                projectNumber = number,
+                id = projectId,
+                number = number,
                 title = proj.Value<string>("title"),
                 scenario = proj.Value<string>("scenario"),
                 tasks = tasks.ToArray(),
-                templatePath = templatePath
+                workbookTemplatePath = templatePath
             };
         }
 
@@ -786,7 +786,7 @@ namespace MileLix.Launcher.Messaging
             return new
             {
                 sessionId = $"session-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}",
-                examId = (string)exam.id,
+                examId = (string)exam.examId,
                 mode = mode,
                 startedUtc = DateTime.UtcNow.ToString("o"),
                 timeLimitSeconds = (int)exam.timeLimitSeconds,
