@@ -267,9 +267,9 @@ public class ExamEngineCore : IExamEngine
                 : null;
 
             // Defaults apply when the exam was not loaded through LoadExam on this instance or has
-            // no value set, e.g. 1000 maximum with 700 to pass.
-            int maxScore = examDef?.MaxScore ?? 1000;
-            int passingScore = examDef?.PassingScore ?? 700;
+            // no value set (0), e.g. 1000 maximum with 700 to pass.
+            int maxScore = examDef?.MaxScore > 0 ? examDef.MaxScore : 1000;
+            int passingScore = examDef?.PassingScore > 0 ? examDef.PassingScore : 700;
 
             var score = ScoreCalculator.CalculateExamScore(projectResults, maxScore);
             var domainScores = ScoreCalculator.CalculateDomainScores(projectResults, projectDefs);
