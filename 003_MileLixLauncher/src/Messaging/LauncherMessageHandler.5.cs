@@ -385,7 +385,7 @@ namespace MileLix.Launcher.Messaging
                 // Re-deliver already-final results so the reopened frontend shows their normal graded state.
                 foreach (var item in _explicitResults)
                 {
-                    _sendToUi("gradingComplete", new { taskId = item.Key, result = item.Value });
+                    _sendToUi("gradingComplete", new { projectId = item.Key, result = item.Value });
                 }
 
                 // The snapshot is re-saved right away, writing the new deadline-based state and
