@@ -27,7 +27,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public Application Application { get; }
-        public Application Parent => Application;
         public string FullName { get; }
         public string Name => System.IO.Path.GetFileName(FullName);
         public string Path => System.IO.Path.GetDirectoryName(FullName);
@@ -37,7 +36,6 @@ namespace Microsoft.Office.Interop.Excel
         public int FileFormat => (int)(Name.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase)
             ? XlFileFormat.xlOpenXMLWorkbookMacroEnabled : XlFileFormat.xlOpenXMLWorkbook);
         public Sheets Sheets { get; private set; }
-        public Sheets Worksheets => Sheets;
         public Names Names { get; private set; }
         public Worksheet ActiveSheet { get; internal set; }
 
@@ -213,7 +211,6 @@ namespace Microsoft.Office.Interop.Excel
 
         /// <summary>A value for one cell; for several, a 1-based [row, column] array, as Excel gives.</summary>
         public object Value2 => Read(c => c?.Value);
-        public object Value => Value2;
         public object Formula => Read(c => c == null ? string.Empty : c.Formula ?? Constant(c.Value));
         public object Formula2 => Formula;
         public dynamic Address => new ParameterizedProperty(args => AddressOf(args.Length < 1 || Convert.ToBoolean(args[0]),

@@ -16,6 +16,6 @@ namespace Microsoft.Web.WebView2.Core
             => typeof(CoreWebView2Environment).Assembly.GetName().Version + " (stand-in)";
 
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
-            => new CoreWebView2WebResourceResponse(content, statusCode, reasonPhrase, headers);
+            => new CoreWebView2WebResourceResponse();
     }
 }

@@ -1,7 +1,6 @@
 // A plain stand-in for the WebView2 browser control: the event arguments, enums and web-resource
 // types the launcher names.
 using System;
-using System.IO;
 
 namespace Microsoft.Web.WebView2.Core
 {
@@ -40,19 +39,5 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2WebResourceResponse Response { get; set; }
     }
 
-    public class CoreWebView2WebResourceResponse
-    {
-        internal CoreWebView2WebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
-        {
-            Content = content;
-            StatusCode = statusCode;
-            ReasonPhrase = reasonPhrase;
-            Headers = headers;
-        }
-
-        public Stream Content { get; }
-        public int StatusCode { get; }
-        public string ReasonPhrase { get; }
-        public string Headers { get; }
-    }
+    public class CoreWebView2WebResourceResponse { }
 }
