@@ -69,7 +69,10 @@ namespace MileLix.ExamEngine.Validators
                     return Pass(rule, $"Cell {cellRef} boolean value matches expected.");
                 }
 
-                if (TryCompareDateTime(actualValue, expectedValue))
+                // Two numbers are compared as numbers only; a date cell still compares as a date.
+                bool bothNumbers = !(actualValue is DateTime) && !(expectedValue is DateTime)
+                    && TryToDouble(actualValue, out _) && TryToDouble(expectedValue, out _);
+                if (!bothNumbers && TryCompareDateTime(actualValue, expectedValue))
                 {
                     return Pass(rule, $"Cell {cellRef} date value matches expected.");
                 }

@@ -169,11 +169,11 @@ namespace MileLix.Launcher.Messaging
         {
             switch (type)
             {
-                case ValidatorType.CellFormulaMatches:
-                case ValidatorType.CopyRelationship:
+                case ValidatorType.TracePrecedentsVisible:
+                case ValidatorType.TraceDependentsVisible:
                     return true;
                 default:
-                    return type == ValidatorType.CellValueEquals;
+                    return type == ValidatorType.WatchExists;
             }
         }
     }

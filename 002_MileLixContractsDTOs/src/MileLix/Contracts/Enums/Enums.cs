@@ -58,8 +58,7 @@ namespace MileLix.Contracts.Enums
     }
 
     /// <summary>
-    /// Validator kinds, named as content packs write them. CellFormulaMatches, CopyRelationship and
-    /// CellValueEquals are read only by the launcher.
+    /// Validator kinds, named as content packs write them.
     /// </summary>
     public enum ValidatorType
     {
@@ -129,10 +128,6 @@ namespace MileLix.Contracts.Enums
         WorkbookProtectionMatches,
         WorkbookReadOnlyRecommended,
         WorksheetPosition,
-        WorksheetProtectionMatches,
-
-        CellFormulaMatches,
-        CopyRelationship,
-        CellValueEquals
+        WorksheetProtectionMatches
     }
 }
