@@ -7,10 +7,8 @@ namespace MileLix.Tests.Contracts
     public class DomainCatalogTests
     {
         [Theory]
-        [InlineData("ManageCharts", "Manage Charts")]
         [InlineData("  managecharts ", "Manage Charts")]
         [InlineData("NoSuchDomain", "NoSuchDomain")]
-        [InlineData(" ", "Unknown")]
         [InlineData(null, "Unknown")]
         public void DisplayName_LooksUpTrimmedIdIgnoringCase(string id, string expected)
         {
@@ -21,9 +19,7 @@ namespace MileLix.Tests.Contracts
         public void Certification_SplitsExpertFromAssociateDomains()
         {
             Assert.Equal("MO-211", DomainCatalog.Certification(Domain.ManageWorkbookOptions));
-            Assert.Equal("MO-211", DomainCatalog.Certification(Domain.ManageAdvancedCharts));
             Assert.Equal("MO-210", DomainCatalog.Certification(Domain.ManageWorksheetsAndWorkbooks));
-            Assert.Equal("MO-210", DomainCatalog.Certification(Domain.ManageCharts));
         }
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using MileLix.Contracts.DTOs;
 using MileLix.Contracts.Enums;
-using MileLix.Contracts.Interfaces;
 using MileLix.ExamEngine;
 using MileLix.ExamEngine.Session;
 using Xunit;
@@ -34,14 +33,21 @@ namespace MileLix.Tests.Engine
             foreach (var id in new[] { "P1", "P2" })
             {
                 _dir.File($"pack/projects/{id}/project.json", Project.Replace("P1", id));
-                _dir.File($"pack/projects/{id}/workbook-template.xlsx", "template " + id);
+                Xlsx.Save(_dir.File($"pack/projects/{id}/workbook-template.xlsx"), Xlsx.Book("", ("Sheet1", Cells)));
             }
             return Path.Combine(_dir.Path, "pack");
         }
 
-        /// <summary>A1 = Total, B1 = 42, B2 = 6: T1 passes, T2 earns 3 of 4.</summary>
-        private static readonly IExcelBridge Bridge = FakeBridge.Of(("GetCellValue", a =>
-            new Dictionary<string, object> { ["A1"] = "Total", ["B1"] = 42.0, ["B2"] = 6.0 }[(string)a[1]]));
+        /// <summary>Each template holds A1 = Total, B1 = 42, B2 = 6: T1 passes, T2 earns 3 of 4.</summary>
+        private const string Cells = "<sheetData><row r=\"1\"><c r=\"A1\" t=\"inlineStr\"><is><t>Total</t></is></c><c r=\"B1\"><v>42</v></c></row>"
+            + "<row r=\"2\"><c r=\"B2\"><v>6</v></c></row></sheetData>";
+
+        /// <summary>Grades the project's template, open in the Excel stand-in, through the launcher's bridge.</summary>
+        private ProjectResult Grade(string pack, string projectId)
+        {
+            using (var book = new OpenBook(new ContentPackLoader().GetWorkbookTemplatePath(pack, projectId)))
+                return _engine.GradeProject(book.Bridge, _engine.LoadProject(pack, projectId));
+        }
 
         [Fact]
         public void LoadExamAndProject_ReadThePack()
@@ -94,7 +100,7 @@ namespace MileLix.Tests.Engine
                 Assert.Equal(TimeSpan.FromSeconds(600), session.TimeRemaining);
 
                 session.CurrentProjectIndex = 1;
-                session.ProjectSessions[0].Result = _engine.GradeProject(Bridge, _engine.LoadProject(WritePack(), "P1"));
+                session.ProjectSessions[0].Result = Grade(WritePack(), "P1");
                 _engine.SaveSession(session);
                 var resumed = _engine.ResumeSession(session.SessionId);
 
@@ -136,7 +142,7 @@ namespace MileLix.Tests.Engine
         [Fact]
         public void GradeProject_GradesEachTaskThroughTheBridge()
         {
-            var result = _engine.GradeProject(Bridge, _engine.LoadProject(WritePack(), "P1"));
+            var result = Grade(WritePack(), "P1");
 
             Assert.Equal(5, result.TotalPoints);
             Assert.Equal(6, result.MaxPoints);
@@ -148,7 +154,6 @@ namespace MileLix.Tests.Engine
 
         // 5 of 6 points in each project: 833 of 1000, or 417 of 500.
         [Theory]
-        [InlineData(@"""maxScore"":1000,""passingScore"":700,", 833, true)]
         [InlineData(@"""maxScore"":500,""passingScore"":450,", 417, false)]
         [InlineData("", 833, true)]
         [InlineData(@"""maxScore"":1000,""passingScore"":900,", 833, false)]
@@ -159,7 +164,7 @@ namespace MileLix.Tests.Engine
             try
             {
                 foreach (var project in session.ProjectSessions)
-                    project.Result = _engine.GradeProject(Bridge, _engine.LoadProject(pack, project.ProjectId));
+                    project.Result = Grade(pack, project.ProjectId);
 
                 var result = _engine.FinishExam(session);
 

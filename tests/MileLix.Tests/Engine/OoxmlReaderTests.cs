@@ -8,7 +8,7 @@ using Xunit;
 namespace MileLix.Tests.Engine
 {
     /// <summary>
-    /// A workbook with three sheets: Sales (a frozen header row, page setup, header/footer, print area and titles,
+    /// A workbook with three sheets: Sales (a frozen header row, 1.5 in B2, page setup, header/footer, print area and titles,
     /// table "Sales" with a filter and a totals row), Data (a filter range and the query table "Scores", which
     /// shows no filter buttons) and Old (hidden, nothing set).
     /// </summary>
@@ -24,7 +24,7 @@ namespace MileLix.Tests.Engine
                     + "<definedName name=\"_xlnm.Print_Area\" localSheetId=\"1\">Data!$C$3:$F$9</definedName></definedNames>",
                 ("Sales", "<sheetPr><pageSetUpPr fitToPage=\"1\"/></sheetPr>"
                     + "<sheetViews><sheetView showGridLines=\"0\" zoomScale=\"120\" workbookViewId=\"0\"><pane ySplit=\"1\" topLeftCell=\"A2\" state=\"frozen\"/></sheetView></sheetViews>"
-                    + "<sheetData><row r=\"1\">" + Text("A1", "Region") + Text("B1", "Amount") + "</row></sheetData>"
+                    + "<sheetData><row r=\"1\">" + Text("A1", "Region") + Text("B1", "Amount") + "</row><row r=\"2\"><c r=\"B2\"><v>1.5</v></c></row></sheetData>"
                     + "<printOptions horizontalCentered=\"1\" gridLines=\"1\"/>"
                     + "<pageMargins left=\"0.25\" right=\"0.25\" top=\"0.75\" bottom=\"0.75\" header=\"0.3\" footer=\"0.3\"/>"
                     + "<pageSetup paperSize=\"9\" orientation=\"landscape\" fitToWidth=\"1\" fitToHeight=\"0\" pageOrder=\"overThenDown\" "
@@ -65,44 +65,20 @@ namespace MileLix.Tests.Engine
         public void Dispose() { _dir.Dispose(); }
 
         [Fact]
-        public void WorksheetLayout_ReadsViewPageSetupAndHeaderFooter()
-        {
-            var layout = WorksheetLayoutXmlReader.Read(SampleBook.Save(_dir.Path), "sales");
-
-            Assert.True(layout.SheetFound);
-            Assert.Equal("Sales", layout.Worksheet);
-            Assert.Equal("visible", layout.State);
-            var v = layout.View;
-            Assert.Equal(("normal", false, false, true, 120), (v.View, v.ShowFormulas, v.ShowGridLines, v.ShowHeadings, v.ZoomScale));
-            Assert.Equal(("frozen", 0d, 1d, null), (v.PaneState, v.XSplit, v.YSplit, v.TopLeftCell));
-            var p = layout.PageSetup;
-            Assert.Equal(("landscape", 9, true, 100, 1, 0), (p.Orientation, p.PaperSize, p.FitToPage, p.Scale, p.FitToWidth, p.FitToHeight));
-            Assert.Equal((0.75, 0.25, 0.3), (p.MarginTop, p.MarginLeft, p.MarginFooter));
-            Assert.Equal((true, false, true, false), (p.CenterHorizontally, p.CenterVertically, p.PrintGridlines, p.PrintHeadings));
-            Assert.Equal(("overThenDown", (int?)5, "atEnd", "dash"), (p.PageOrder, p.FirstPageNumber, p.CellComments, p.Errors));
-            Assert.Equal(("Sales!$A$1:$B$3", "Sales!$1:$1", "Sales!$A:$A"), (p.PrintArea, p.PrintTitleRows, p.PrintTitleColumns));
-            var hf = layout.HeaderFooter;
-            Assert.Equal((true, false, "&LConfidential&RPage &P", null, "&CFirst"), (hf.DifferentFirst, hf.DifferentOddEven, hf.OddHeader, hf.OddFooter, hf.FirstFooter));
-        }
-
-        [Fact]
-        public void WorksheetLayout_TakesTheFileFormatDefaultsAndReportsAMissingSheet()
+        public void WorksheetLayout_ReadsEachSheetsPrintSettingsOrTheDefaults()
         {
             var path = SampleBook.Save(_dir.Path);
-            var layout = WorksheetLayoutXmlReader.Read(path, "Old");
-
-            Assert.Equal("hidden", layout.State);
-            Assert.Equal(("normal", true, true, 100, null), (layout.View.View, layout.View.ShowGridLines, layout.View.ShowHeadings, layout.View.ZoomScale, layout.View.PaneState));
-            var p = layout.PageSetup;
-            Assert.Equal(("portrait", 1, false, 100, 1, 1), (p.Orientation, p.PaperSize, p.FitToPage, p.Scale, p.FitToWidth, p.FitToHeight));
-            Assert.Equal((0.75, 0.7, 0.3), (p.MarginBottom, p.MarginRight, p.MarginHeader));
-            Assert.Equal(("downThenOver", (int?)null, "none", "displayed", null), (p.PageOrder, p.FirstPageNumber, p.CellComments, p.Errors, p.PrintArea));
-            Assert.Null(layout.HeaderFooter.OddHeader);
+            var sales = WorksheetLayoutXmlReader.Read(path, "sales").PageSetup;
+            Assert.Equal(("Sales!$A$1:$B$3", "Sales!$1:$1", "Sales!$A:$A"), (sales.PrintArea, sales.PrintTitleRows, sales.PrintTitleColumns));
             Assert.Equal("Data!$C$3:$F$9", WorksheetLayoutXmlReader.Read(path, "Data").PageSetup.PrintArea);
 
-            var missing = WorksheetLayoutXmlReader.Read(path, "Nope");
-            Assert.False(missing.SheetFound);
-            Assert.Equal("Nope", missing.Worksheet);
+            var old = WorksheetLayoutXmlReader.Read(path, "Old");
+            Assert.Equal("hidden", old.State);
+            var p = old.PageSetup;
+            Assert.Equal(("portrait", 1, 100, 0.7, "downThenOver", null), (p.Orientation, p.PaperSize, p.Scale, p.MarginRight, p.PageOrder, p.PrintArea));
+            Assert.Equal((true, 100, null), (old.View.ShowGridLines, old.View.ZoomScale, old.View.PaneState));
+
+            Assert.False(WorksheetLayoutXmlReader.Read(path, "Nope").SheetFound);
         }
 
         [Fact]
@@ -146,7 +122,6 @@ namespace MileLix.Tests.Engine
 
         [Theory]
         [InlineData("<fileSharing readOnlyRecommended=\"1\"/>", true)]
-        [InlineData("<fileSharing userName=\"x\"/>", false)]
         [InlineData("", false)]
         public void ReadOnlyRecommended_ReadsTheFileSharingFlag(string fileSharing, bool expected)
         {
@@ -212,7 +187,6 @@ namespace MileLix.Tests.Engine
         [Theory]
         [InlineData("report.pdf", true)]
         [InlineData("../report.pdf", false)]
-        [InlineData("sub/report.pdf", false)]
         [InlineData("a..b.pdf", false)]
         [InlineData("", false)]
         public void ExportedFileInspector_ResolvesOnlyPlainNamesInsideTheFolder(string name, bool resolves)

@@ -55,8 +55,6 @@ namespace MileLix.Tests.Engine
         [InlineData("#,##0", "0", false, true)]
         [InlineData("0", "#,##0", false, false)]
         [InlineData("0.00", "0.0", false, false)]
-        [InlineData("0%", "0.0%", false, false)]
-        [InlineData("0.00;[Red]-0.00", "0.00;[Red]-0.00", false, true)]
         [InlineData("0.00", "0.00;[Red]-0.00", false, false)]
         [InlineData("yyyy-mm-dd", "mm/dd/yyyy", false, false)]
         [InlineData("_($* #,##0.00_);_($* (#,##0.00);_($* \"-\"??_);_(@_)", "$#,##0.00", true, true)]

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Text;
-using MileLix.Contracts.Interfaces;
+using MileLix.Launcher.ExcelBridge;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace MileLix.Tests.Engine
 {
@@ -74,24 +73,19 @@ namespace MileLix.Tests.Engine
         }
     }
 
-    /// <summary>Test double for IExcelBridge: answers the members it is given by name; any other call fails.</summary>
-    internal sealed class FakeBridge : RealProxy
+    /// <summary>A workbook open in the Excel stand-in, read through the launcher's bridge as the program reads it.</summary>
+    internal sealed class OpenBook : IDisposable
     {
-        private readonly Dictionary<string, Func<object[], object>> _answers;
+        private readonly Excel.Application _excel = new Excel.Application();
+        public readonly ExcelBridgeService Bridge;
 
-        private FakeBridge(Dictionary<string, Func<object[], object>> answers) : base(typeof(IExcelBridge)) { _answers = answers; }
-
-        public static IExcelBridge Of(params (string Member, Func<object[], object> Answer)[] answers)
+        public OpenBook(string path)
         {
-            return (IExcelBridge)new FakeBridge(answers.ToDictionary(a => a.Member, a => a.Answer)).GetTransparentProxy();
+            Bridge = new ExcelBridgeService(_excel);
+            Bridge.OpenWorkbook(path);
+            Bridge.ProjectWorkbookName = System.IO.Path.GetFileName(path);
         }
 
-        public override IMessage Invoke(IMessage msg)
-        {
-            var call = (IMethodCallMessage)msg;
-            return _answers.TryGetValue(call.MethodName, out var answer)
-                ? new ReturnMessage(answer(call.Args), null, 0, call.LogicalCallContext, call)
-                : new ReturnMessage(new NotSupportedException(call.MethodName), call);
-        }
+        public void Dispose() { _excel.Quit(); }
     }
 }

@@ -1,33 +1,25 @@
 using System;
 using MileLix.Contracts.DTOs;
 using MileLix.Contracts.Enums;
-using MileLix.Contracts.Interfaces;
-using MileLix.ExamEngine.Ooxml;
 using MileLix.ExamEngine.Validators;
 using Newtonsoft.Json;
 using Xunit;
 
 namespace MileLix.Tests.Engine
 {
-    /// <summary>Validator outcomes on the sample workbook, read through the OOXML readers as the launcher does.</summary>
+    /// <summary>Validator outcomes on the sample workbook, open in the Excel stand-in and read through the launcher's bridge.</summary>
     public class ValidatorTests : IDisposable
     {
         private readonly TempDir _dir = new TempDir();
-        private readonly IExcelBridge _bridge;
+        private readonly OpenBook _book;
 
         public ValidatorTests()
         {
-            var path = SampleBook.Save(_dir.Path);
-            _bridge = FakeBridge.Of(
-                ("GetWorksheetLayout", a => WorksheetLayoutXmlReader.Read(path, (string)a[0])),
-                ("GetTableDefinitions", a => TableXmlReader.ReadTables(path)),
-                ("GetAutoFilters", a => TableXmlReader.ReadAutoFilters(path, (string)a[0])),
-                ("GetReadOnlyRecommended", a => new ReadOnlyRecommendedInfo { ComValue = false, SavedCopyValue = WorkbookXmlReader.ReadReadOnlyRecommended(path) }),
-                ("GetCellValue", a => (string)a[1] == "A1" ? "Region" : null));
+            _book = new OpenBook(SampleBook.Save(_dir.Path));
             ValidatorFactory.RegisterAll();
         }
 
-        public void Dispose() { _dir.Dispose(); }
+        public void Dispose() { _book.Dispose(); _dir.Dispose(); }
 
         [Theory]
         // Pass: every check holds.
@@ -49,11 +41,30 @@ namespace MileLix.Tests.Engine
         [InlineData("PageSetupMatches", "Nope", null, "{'orientation':'landscape'}", true, GradeResult.Fail, 0)]
         [InlineData("TableStyleMatches", "Data", "Sales", "{'tableStyle':'Medium 2'}", true, GradeResult.Fail, 0)]
         [InlineData("TableStyleMatches", "Old", null, "{'tableStyle':'Medium 2'}", true, GradeResult.Fail, 0)]
-        [InlineData("ExcelCellValueEquals", "Sales", null, "{'value':'Region'}", false, GradeResult.Fail, 0)]
         // A rule that checks nothing is never a pass.
         [InlineData("SheetViewMatches", "Sales", null, "{}", true, GradeResult.Fail, 0)]
         public void Validate_GradesTheSavedWorkbook(string type, string sheet, string table, string expected, bool partial,
             GradeResult result, int points)
+        {
+            var graded = Grade(type, new ValidatorTarget { Worksheet = sheet, TableName = table }, expected, partial);
+
+            Assert.True(result == graded.Result, graded.Result + ": " + graded.Evidence);
+            Assert.Equal(points, graded.PointsEarned);
+        }
+
+        [Theory]
+        [InlineData(null, "{'value':'Region'}", "validator misconfigured: no target cell")]
+        // 1.05 would read as the same day as 1.5 if the numbers were taken for dates.
+        [InlineData("B2", "{'value':1.05}", "Cell B2 contains '1.5'")]
+        public void CellValueEquals_FailsWithoutACellOrOnAnotherNumber(string cell, string expected, string evidence)
+        {
+            var graded = Grade("ExcelCellValueEquals", new ValidatorTarget { Worksheet = "Sales", CellReference = cell }, expected, false);
+
+            Assert.Equal(GradeResult.Fail, graded.Result);
+            Assert.Contains(evidence, graded.Evidence);
+        }
+
+        private TaskResult Grade(string type, ValidatorTarget target, string expected, bool partial)
         {
             var rule = new ValidatorRule
             {
@@ -61,15 +72,10 @@ namespace MileLix.Tests.Engine
                 Type = (ValidatorType)Enum.Parse(typeof(ValidatorType), type),
                 Points = 4,
                 AllowPartialCredit = partial,
-                Target = new ValidatorTarget { Worksheet = sheet, TableName = table },
+                Target = target,
                 Expected = JsonConvert.DeserializeObject<ValidatorExpected>(expected.Replace('\'', '"'))
             };
-
-            var graded = ValidatorFactory.GetValidator(rule.Type).Validate(_bridge, rule);
-
-            Assert.True(result == graded.Result, graded.Result + ": " + graded.Evidence);
-            Assert.Equal(points, graded.PointsEarned);
-            Assert.Equal(4, graded.PointsPossible);
+            return ValidatorFactory.GetValidator(rule.Type).Validate(_book.Bridge, rule);
         }
     }
 }

@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using MileLix.Launcher;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -16,6 +19,34 @@ namespace MileLix.Tests.Launcher
     [Collection("Launcher")]
     public class LauncherJobsTests
     {
+        [Fact]
+        public void Start_ListsTheExamsAndEndsAfterCloseApp()
+        {
+            // The launcher's own build, started as the README starts it, under this run's Xvfb and data folder.
+            var config = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name;
+            var exe = Path.Combine(Ui.FindUp("003_MileLixLauncher"), "bin", config, "net48", "MileLix.Launcher.exe");
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var launcher = new Process { StartInfo = start })
+            using (var discovered = new ManualResetEventSlim())
+            {
+                launcher.OutputDataReceived += (o, e) => { if (e.Data?.Contains("\"examsDiscovered\"") == true) discovered.Set(); };
+                launcher.Start();
+                launcher.BeginOutputReadLine();
+                try
+                {
+                    Assert.True(discovered.Wait(60000), "no examsDiscovered");
+
+                    launcher.StandardInput.WriteLine("{\"type\":\"closeApp\",\"payload\":{}}");
+                    launcher.StandardInput.Flush();
+                    Assert.True(launcher.WaitForExit(30000), "still running after closeApp");
+                }
+                finally
+                {
+                    if (!launcher.HasExited) launcher.Kill();
+                }
+            }
+        }
+
         [Fact]
         public void DiscoverExams_ListsTheSampleExam()
         {
@@ -262,16 +293,17 @@ namespace MileLix.Tests.Launcher
             }
         }
 
-        [Theory]
-        [InlineData("setLayout", "{\"layout\":\"right-33\"}")]
-        [InlineData("minimizeWindow", "{}")]
-        [InlineData("toggleMaximize", "{}")]
-        public void WindowActions_WithoutAFormDoNothing(string type, string payload)
+        [Fact]
+        public void SetLayout_PlacesTheWindowOnTheRightOfTheWorkingArea()
         {
-            using (var ui = Ui.Started())
+            using (var form = new MainForm())
+            using (var ui = new Ui(form))
             {
-                Assert.True(ui.Send(type, JObject.Parse(payload)));
-                Assert.Equal(0, ui.Count("error"));
+                ui.Send("setLayout", new { layout = "right-30" });
+
+                var area = Screen.PrimaryScreen.WorkingArea;
+                int width = (int)(area.Width * 0.3);
+                Assert.Equal(new Rectangle(area.Right - width, area.Top, width, area.Height), form.Bounds);
             }
         }
 

@@ -44,21 +44,22 @@ namespace MileLix.Tests.Launcher
     public class LauncherCollection : ICollectionFixture<LauncherData> { }
 
     /// <summary>
-    /// The launcher as MainForm wires it, without a form: the handler with the real ExcelManager over the
-    /// Excel stand-in, a MessageRouter, and a record of every (type, payload) the handler sends to the UI.
+    /// The launcher as MainForm wires it, with or without a form: the handler with the real ExcelManager over
+    /// the Excel stand-in, a MessageRouter, and a record of every (type, payload) the handler sends to the UI.
     /// </summary>
     internal sealed class Ui : IDisposable
     {
         public const string ExamId = "mo210-sample";
         public readonly List<(string Type, JObject Payload)> Sent = new List<(string, JObject)>();
-        public readonly ExcelManager Excel = new ExcelManager();
+        public readonly ExcelManager Excel;
         public readonly LauncherMessageHandler Handler;
         private readonly MessageRouter _router = new MessageRouter();
         private bool _closed;
 
-        public Ui()
+        public Ui(MainForm form = null)
         {
-            Handler = new LauncherMessageHandler((type, payload) => Sent.Add((type, JObject.FromObject(payload ?? new object()))), Excel, null);
+            Excel = form?.GetExcelManager() ?? new ExcelManager();
+            Handler = new LauncherMessageHandler((type, payload) => Sent.Add((type, JObject.FromObject(payload ?? new object()))), Excel, form);
             Handler.RegisterAll(_router);
         }
 
@@ -155,7 +156,7 @@ namespace MileLix.Tests.Launcher
             return dir;
         }
 
-        private static string FindUp(string name)
+        internal static string FindUp(string name)
         {
             for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
                 if (Directory.Exists(Path.Combine(dir.FullName, name))) return Path.Combine(dir.FullName, name);

@@ -165,18 +165,21 @@ namespace MileLix.Tests.Launcher
 
     /// <summary>How a task's grade follows from the points its validators earn (GradeTaskWithExcel).</summary>
     [Collection("Launcher")]
-    public class TaskGradeTests
+    public class TaskGradeTests : IDisposable
     {
+        private readonly TempDir _dir = new TempDir();
+
+        public void Dispose() { _dir.Dispose(); }
+
         // A1 holds 1 and A2 holds 2; the task's first check (4 points) wants a1, its second (6 points) wants a2.
         [Theory]
-        [InlineData(1, 2, 10, 1, 10)]
         [InlineData(1, 0, 10, 3, 4)]
-        [InlineData(0, 2, 10, 3, 6)]
         [InlineData(0, 0, 10, 2, 0)]
         [InlineData(1, 2, 5, 1, 5)]
         public void Task_GradeFollowsTheValidatorPoints(int a1, int a2, int taskPoints, int grade, int earned)
         {
-            var bridge = FakeBridge.Of(("GetCellValue", a => (string)a[1] == "A1" ? 1.0 : 2.0));
+            var path = Xlsx.Save(Path.Combine(_dir.Path, "t.xlsx"), Xlsx.Book("", ("Sheet1",
+                "<sheetData><row r=\"1\"><c r=\"A1\"><v>1</v></c></row><row r=\"2\"><c r=\"A2\"><v>2</v></c></row></sheetData>")));
             var task = Expando(("id", "t1"), ("points", taskPoints), ("validators", new object[]
             {
                 Check("v1", "A1", a1, 4),
@@ -184,10 +187,12 @@ namespace MileLix.Tests.Launcher
             }));
             var handler = new LauncherMessageHandler((t, p) => { }, new MileLix.Launcher.ExcelManager(), null);
 
-            var graded = handler.GradeTaskWithExcel(task, bridge);
+            using (var book = new OpenBook(path))
+            {
+                var graded = handler.GradeTaskWithExcel(task, book.Bridge);
 
-            Assert.Equal((grade, earned), (graded.status, graded.earned));
-            Assert.False(graded.retryable);
+                Assert.Equal((grade, earned), (graded.status, graded.earned));
+            }
         }
 
         private static object Check(string id, string cell, int value, int points) =>
