@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using MileLix.Contracts.DTOs;
+using static MileLix.ExamEngine.Ooxml.XmlValue;
 
 namespace MileLix.ExamEngine.Ooxml
 {
@@ -188,11 +189,6 @@ namespace MileLix.ExamEngine.Ooxml
                 info.FilterColumns.Add(column);
             }
             return info;
-        }
-
-        private static XElement Child(XElement element, string localName)
-        {
-            return OoxmlPackage.Children(element, localName).FirstOrDefault();
         }
     }
 }

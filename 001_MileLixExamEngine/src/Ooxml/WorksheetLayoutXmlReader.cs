@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using MileLix.Contracts.DTOs;
+using static MileLix.ExamEngine.Ooxml.XmlValue;
 
 namespace MileLix.ExamEngine.Ooxml
 {
@@ -134,16 +135,16 @@ namespace MileLix.ExamEngine.Ooxml
                 FirstFooter = Child(hf, "firstFooter")?.Value
             };
         }
+    }
 
-        private static XElement Child(XElement element, string localName)
+    /// <summary>An element's first child of a name, and typed attribute values with the caller's default for a missing or unreadable one.</summary>
+    internal static class XmlValue
+    {
+        public static XElement Child(XElement element, string localName)
         {
             return OoxmlPackage.Children(element, localName).FirstOrDefault();
         }
-    }
 
-    /// <summary>Typed attribute values with the caller's default for a missing or unreadable one.</summary>
-    internal static class XmlValue
-    {
         public static bool Bool(XElement element, string name, bool defaultValue)
         {
             return OoxmlPackage.ParseBool(OoxmlPackage.Attr(element, name)) ?? defaultValue;
