@@ -145,6 +145,16 @@ namespace MileLix.ExamEngine.Scoring
                 why = $"decimal places {actual.Decimals} vs {expected.Decimals}";
                 return false;
             }
+            if (actual.OptionalDecimals != expected.OptionalDecimals)
+            {
+                why = $"optional decimal places {actual.OptionalDecimals} vs {expected.OptionalDecimals}";
+                return false;
+            }
+            if (actual.DenominatorDigits != expected.DenominatorDigits)
+            {
+                why = $"denominator digits {actual.DenominatorDigits} vs {expected.DenominatorDigits}";
+                return false;
+            }
             if (actual.Scaling != expected.Scaling)
             {
                 why = $"thousands scaling {actual.Scaling} vs {expected.Scaling}";
@@ -249,6 +259,8 @@ namespace MileLix.ExamEngine.Scoring
         {
             public string Category;
             public int Decimals;
+            public int OptionalDecimals;     // decimal places written as '#' or '?'
+            public int DenominatorDigits;    // digit placeholders after a fraction '/'
             public bool Thousands;
             public int Scaling;              // count of trailing ","
             public int MinIntegerZeros;      // 0-padding to this many integer digits
@@ -354,6 +366,13 @@ namespace MileLix.ExamEngine.Scoring
 
                 if (c == '0' || c == '#' || c == '?')
                 {
+                    // Digits after a date/time component are fractional seconds.
+                    if ((hasDate || hasTime) && !hasDigit)
+                    {
+                        dateTime.Append(c);
+                        i++;
+                        continue;
+                    }
                     hasDigit = true;
                     sawBody = true; // digits open the numeric body; prose after is a suffix
                     // Digits after "E+" are counted as neither decimals nor integer zeros.
@@ -363,7 +382,8 @@ namespace MileLix.ExamEngine.Scoring
                         i++;
                         continue;
                     }
-                    if (past) sig.Decimals++;
+                    if (fraction) sig.DenominatorDigits++;
+                    if (past) { sig.Decimals++; if (c != '0') sig.OptionalDecimals++; }
                     else if (c == '0') sig.MinIntegerZeros++;
                     i++;
                     continue;
