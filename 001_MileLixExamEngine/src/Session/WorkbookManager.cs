@@ -28,6 +28,7 @@ namespace MileLix.ExamEngine.Session
             Directory.CreateDirectory(workingDir);
 
             string destinationPath = GetWorkingPath(workingDir, projectId);
+            string previousPath = destinationPath;
 
             // Keep the template's own extension so the working copy is opened as
             // the right kind of workbook (macro-enabled .xlsm vs plain .xlsx).
@@ -45,6 +46,10 @@ namespace MileLix.ExamEngine.Session
             }
 
             File.Copy(templatePath, destinationPath, true);
+
+            // Remove a working copy of the other kind so GetWorkingPath returns the new one.
+            if (!string.Equals(previousPath, destinationPath, StringComparison.OrdinalIgnoreCase) && File.Exists(previousPath))
+                File.Delete(previousPath);
 
             return destinationPath;
         }

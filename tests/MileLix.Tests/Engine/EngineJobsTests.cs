@@ -136,6 +136,9 @@ namespace MileLix.Tests.Engine
             Assert.False(File.Exists(copy));
             Assert.Equal(reset, manager.GetWorkingPath(work, "P1"));
             Assert.Equal("plain template", File.ReadAllText(reset));
+            // Preparing over a macro-enabled copy from a plain template leaves no stale copy to be found either.
+            manager.PrepareWorkbook(macroTemplate, work, "P1");
+            Assert.Equal(manager.PrepareWorkbook(plainTemplate, work, "P1"), manager.GetWorkingPath(work, "P1"));
             Assert.Null(manager.BackupWorkbook(work, "P2"));
         }
 
