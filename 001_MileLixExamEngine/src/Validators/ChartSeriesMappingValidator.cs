@@ -175,7 +175,7 @@ namespace MileLix.ExamEngine.Validators
             {
                 foreach (JToken entry in expectedSeries)
                 {
-                    string name = entry == null ? null : (entry["name"] == null ? null : entry["name"].ToString());
+                    string name = !(entry is JObject) ? null : (entry["name"] == null ? null : entry["name"].ToString());
                     // Entries without a name check nothing; ValidateRule has already rejected
                     // nameless entries that carry cell references.
                     if (string.IsNullOrWhiteSpace(name)) continue;
