@@ -282,9 +282,9 @@ namespace MileLix.ExamEngine.Validators
             }
             if (op != null)
             {
-                // Operators exist only on CellValue rules; CellIs is not accepted here, unlike in
+                // Operators exist only on CellValue rules; CellIs counts as the same, as in
                 // TypeMatches.
-                if (!string.Equals(cf.Type, "CellValue", StringComparison.OrdinalIgnoreCase))
+                if (!IsCellValueName(cf.Type))
                 {
                     if (IsUnreadableType(cf.Type))
                     {
@@ -311,7 +311,7 @@ namespace MileLix.ExamEngine.Validators
             {
                 // Values are compared only on CellValue and Expression rules; any other readable
                 // type is not a match.
-                if (!string.Equals(cf.Type, "CellValue", StringComparison.OrdinalIgnoreCase) &&
+                if (!IsCellValueName(cf.Type) &&
                     !string.Equals(cf.Type, "Expression", StringComparison.OrdinalIgnoreCase))
                 {
                     if (IsUnreadableType(cf.Type))
