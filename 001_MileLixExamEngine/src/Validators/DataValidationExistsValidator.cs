@@ -277,6 +277,15 @@ namespace MileLix.ExamEngine.Validators
                 return numberEqual;
             }
 
+            // Time: a day fraction or clock-time text, compared by time of day.
+            if (string.Equals(NormalizeType(dvType), "Time", StringComparison.OrdinalIgnoreCase)
+                && TryTime(expectedRaw, out TimeSpan et) && TryTime(actual, out TimeSpan at))
+            {
+                bool timeEqual = Math.Abs((et - at).TotalSeconds) < 0.5;
+                why = $"'{actual}' {(timeEqual ? "matches" : "differs from")} '{ValueToString(expectedRaw)}'";
+                return timeEqual;
+            }
+
             // Date.
             if (TryDate(expectedRaw, out DateTime ea) && TryDate(actual, out DateTime aa))
             {
@@ -371,6 +380,21 @@ namespace MileLix.ExamEngine.Validators
             // ambiguous day/month text depends on the machine culture.
             return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
                 || DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out date);
+        }
+
+        private static bool TryTime(object value, out TimeSpan time)
+        {
+            time = TimeSpan.Zero;
+            string s = value == null ? null : ValueToString(value)?.Trim().TrimStart('=');
+            if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double serial) && serial >= 0 && serial < 1)
+            {
+                time = TimeSpan.FromDays(serial);
+                return true;
+            }
+            if (!TryDate(value, out DateTime dt))
+                return false;
+            time = dt.TimeOfDay;
+            return true;
         }
 
         /// <summary>
