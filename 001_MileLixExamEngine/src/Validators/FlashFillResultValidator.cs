@@ -91,7 +91,7 @@ namespace MileLix.ExamEngine.Validators
                         return Pass(rule, string.Format("All {0} Flash Fill values match.", compared));
                     // The extra "beyond the range" entry lowers the matched count without raising
                     // the total, so a short range loses credit.
-                    return ScoreRows(rule, compared - mismatches.Count, compared,
+                    return ScoreRows(rule, Math.Max(0, compared - mismatches.Count), compared,
                         string.Format("{0} mismatch(es): {1}.", mismatches.Count, string.Join("; ", mismatches.Take(5))), expected);
                 }
 
@@ -334,7 +334,7 @@ namespace MileLix.ExamEngine.Validators
 
         private static int ColumnOf(string address)
         {
-            Match m = Regex.Match((address ?? string.Empty).Replace("$", string.Empty), @"([A-Za-z]{1,3})\d+");
+            Match m = Regex.Match((address ?? string.Empty).Replace("$", string.Empty), @"([A-Za-z]{1,3})(?:\d|:|$)");
             if (!m.Success) return 1;
             int col = 0;
             string letters = m.Groups[1].Value.ToUpperInvariant();
