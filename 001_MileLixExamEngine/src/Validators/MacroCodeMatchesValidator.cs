@@ -61,8 +61,8 @@ namespace MileLix.ExamEngine.Validators
             string macroName = rule.Target != null ? rule.Target.MacroName : null;
             List<string> codePatterns = PatternList(rule.Expected, "codePatterns");
             List<string> forbiddenPatterns = PatternList(rule.Expected, "forbiddenPatterns");
-            List<string> codeLabels = PatternList(rule.Expected, "codePatternLabels");
-            List<string> forbiddenLabels = PatternList(rule.Expected, "forbiddenPatternLabels");
+            List<string> codeLabels = LabelList(rule.Expected, "codePatternLabels");
+            List<string> forbiddenLabels = LabelList(rule.Expected, "forbiddenPatternLabels");
             string moduleName = GetAdditionalString(rule.Expected, "moduleName", null);
 
             // ----------------------------------------------------------------
@@ -297,6 +297,24 @@ namespace MileLix.ExamEngine.Validators
             if (!string.IsNullOrEmpty(single))
                 patterns.Add(single);
             return patterns;
+        }
+
+        /// <summary>
+        /// Labels keep their positions: a null or empty entry stays as an empty string,
+        /// so it still lines up with its pattern and falls back to it.
+        /// </summary>
+        private static List<string> LabelList(ValidatorExpected expected, string key)
+        {
+            JArray array = GetAdditionalRaw(expected, key) as JArray;
+            if (array == null)
+                return PatternList(expected, key);
+
+            List<string> labels = new List<string>();
+            foreach (JToken token in array)
+                labels.Add(token == null || token.Type == JTokenType.Null
+                    ? string.Empty
+                    : (ValueToString(token) ?? string.Empty));
+            return labels;
         }
 
         private static System.Text.RegularExpressions.Regex Compile(string pattern)
