@@ -77,11 +77,13 @@ namespace MileLix.ExamEngine.Validators
                 if (normalizedAggregation != null)
                 {
                     total++;
-                    // Matching is on the source field name, trimmed and case-insensitive, so "Sex"
-                    // finds a data field shown as "Count of Sex". Several data fields can share
+                    // Matching is on the source field name or the shown caption, trimmed and
+                    // case-insensitive, so "Sex" or "Count of Sex" finds a data field shown as
+                    // "Count of Sex". Several data fields can share
                     // one source, and any one of them with the expected function passes.
                     var dataFields = (info.DataFields ?? new List<PivotDataFieldInfo>())
-                        .Where(d => string.Equals(d.SourceName?.Trim(), fieldName.Trim(), StringComparison.OrdinalIgnoreCase))
+                        .Where(d => string.Equals(d.SourceName?.Trim(), fieldName.Trim(), StringComparison.OrdinalIgnoreCase)
+                                 || string.Equals(d.Caption?.Trim(), fieldName.Trim(), StringComparison.OrdinalIgnoreCase))
                         .ToList();
                     if (dataFields.Count == 0)
                     {
