@@ -245,8 +245,15 @@ namespace MileLix.ExamEngine.Validators
                                                 m => m.Groups[1].Value + (first + 1));
                 }
                 // Headers for key matching still come from the detected region even when an
-                // explicit range is read.
+                // explicit range is read, aligned to the range's first column.
                 headers = detected?.Headers;
+                if (headers != null)
+                {
+                    int shift = FirstColumnOf(dataAddress) - FirstColumnOf(detected.DataAddress);
+                    headers = shift >= 0
+                        ? headers.Skip(shift).ToList()
+                        : Enumerable.Repeat<string>(null, -shift).Concat(headers).ToList();
+                }
                 return null;
             }
 
@@ -255,6 +262,17 @@ namespace MileLix.ExamEngine.Validators
             headers = detected.Headers;
             dataAddress = detected.DataAddress;
             return null;
+        }
+
+        /// <summary>First column number of an A1 range address (1 when none can be read).</summary>
+        private static int FirstColumnOf(string address)
+        {
+            Match match = Regex.Match(address ?? string.Empty, @"(?<![A-Za-z])\$?([A-Za-z]{1,3})\$?\d+");
+            if (!match.Success) return 1;
+            int column = 0;
+            foreach (char ch in match.Groups[1].Value.ToUpperInvariant())
+                column = column * 26 + (ch - 'A' + 1);
+            return column;
         }
 
         /// <summary>First row number of an A1 range address (1 when none can be read).</summary>
