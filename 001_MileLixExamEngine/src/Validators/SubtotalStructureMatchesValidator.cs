@@ -207,7 +207,7 @@ namespace MileLix.ExamEngine.Validators
                 why = $"no sort state recorded (expected sort by '{sortField}').";
                 return false;
             }
-            var ok = Same(level.Field, sortField) &&
+            var ok = Same(level.Field, string.IsNullOrWhiteSpace(sortField) ? info.GroupByField : sortField) &&
                      SortStateMatchesValidator.NormalizeSortOrder(level.Order) == order;
             why = $"sorted by '{level.Field}' {level.Order} (expected '{sortField}' {order.ToLowerInvariant()}).";
             return ok;
