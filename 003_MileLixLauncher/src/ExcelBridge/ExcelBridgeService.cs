@@ -144,7 +144,7 @@ namespace MileLix.Launcher.ExcelBridge
             object wb = null;
             try
             {
-                wb = ((dynamic)App).ActiveWorkbook;
+                wb = GetProjectWorkbook();
                 // Close is skipped when no workbook is active, so the call then does nothing.
                 if (wb != null) ((dynamic)wb).Close(save);
             }
@@ -163,7 +163,7 @@ namespace MileLix.Launcher.ExcelBridge
             object wb = null;
             try
             {
-                wb = ((dynamic)App).ActiveWorkbook;
+                wb = GetProjectWorkbook();
                 if (wb != null) ((dynamic)wb).Save();
             }
             catch (Exception)            // never let Excel crash the host
