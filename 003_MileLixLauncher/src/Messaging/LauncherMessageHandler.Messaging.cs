@@ -352,8 +352,10 @@ namespace MileLix.Launcher.Messaging
                 // not lost with it.
                 PersistSession();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GradeLog("[SaveProject] Saving failed: " + ex);
+                _sendToUi("error", new { title = "Your work could not be saved.", detail = ex.Message });
             }
         }
 
