@@ -1,6 +1,0 @@
-namespace MileLix.Launcher.Messaging
-{
-    public partial class LauncherMessageHandler
-    {
-    }
-}
