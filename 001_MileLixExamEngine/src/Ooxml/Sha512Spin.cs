@@ -1,8 +1,8 @@
 namespace MileLix.ExamEngine.Ooxml
 {
     /// <summary>
-    /// The agile encryption spin loop: the SHA-512 hash is re-hashed spinCount times with a little-endian
-    /// counter appended after each hash.
+    /// The protection-password spin loop: the SHA-512 hash is re-hashed spinCount times with a
+    /// little-endian counter appended after each hash.
     /// </summary>
     internal static class Sha512Spin
     {
