@@ -27,8 +27,9 @@ namespace MileLix.ExamEngine.Validators
             {
                 string expectedMode = CalculationModeValidator.NormalizeMode(expected);
                 string actualMode = CalculationModeValidator.NormalizeMode(excel.GetCalculationMode());
-                // Checked before reading the workbook result so a bad expected value is reported
-                // as misconfiguration, not as a mismatch.
+                // The expected value is checked before the actual mode is looked at, so a bad
+                // expected value is reported as misconfiguration, not as a mismatch or an
+                // unreadable mode.
                 if (expectedMode == null)
                     return Misconfigured(rule, $"unknown calculation mode '{expected}'.", "Expected Automatic/Manual/Semiautomatic.");
                 if (actualMode == null)

@@ -284,14 +284,14 @@ namespace MileLix.ExamEngine.Validators
 
             // Any expectation for legend keys fails when there is no data table, even "without
             // legend keys".
-            bool? wantKeys2 = GetAdditionalNullableBool(expected, "dataTableShowsLegendKeys");
-            if (wantKeys2 != null)
+            bool? wantLegendKeys = GetAdditionalNullableBool(expected, "dataTableShowsLegendKeys");
+            if (wantLegendKeys != null)
             {
-                check.Add(detail.HasDataTable && detail.DataTableShowsLegendKeys == wantKeys2.Value,
+                check.Add(detail.HasDataTable && detail.DataTableShowsLegendKeys == wantLegendKeys.Value,
                     "data table " + (detail.HasDataTable
                         ? (detail.DataTableShowsLegendKeys ? "with legend keys" : "without legend keys")
                         : "not shown")
-                    + " (expected " + (wantKeys2.Value ? "with" : "without") + " legend keys).");
+                    + " (expected " + (wantLegendKeys.Value ? "with" : "without") + " legend keys).");
             }
 
             AxisCheck(expected, detail, check, "valueAxisMajorGridlines", "value", a => a.MajorGridlines, "major gridlines shown", "no major gridlines");

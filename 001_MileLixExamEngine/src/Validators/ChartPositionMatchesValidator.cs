@@ -73,8 +73,7 @@ namespace MileLix.ExamEngine.Validators
             string anchor = FirstAdditionalString(rule.Expected, "topLeftCell", "position", "cellReference");
             if (anchor == null)
             {
-                ValidatorTarget target = rule.Target;
-                anchor = target?.CellReference;
+                anchor = rule.Target?.CellReference;
             }
 
             return anchor;
@@ -98,10 +97,10 @@ namespace MileLix.ExamEngine.Validators
                 text = text.Substring(bang + 1);
             }
 
-            int range = text.IndexOf(':');
-            if (range >= 0)
+            int colon = text.IndexOf(':');
+            if (colon >= 0)
             {
-                text = text.Substring(0, range);
+                text = text.Substring(0, colon);
             }
 
             int i = 0;

@@ -46,10 +46,10 @@ namespace MileLix.ExamEngine.Validators
                 return;
             }
 
-            string was = string.Format("chart style {0} (expected {1})", chart.ChartStyle.Value, expected);
+            string evidence = string.Format("chart style {0} (expected {1})", chart.ChartStyle.Value, expected);
             if (chart.ChartStyle.Value == expected)
             {
-                check.Add(true, was + ".");
+                check.Add(true, evidence + ".");
                 return;
             }
 
@@ -69,17 +69,17 @@ namespace MileLix.ExamEngine.Validators
                 // the miss.
                 if (detail != null && detail.StyleId != null)
                 {
-                    was += string.Format("; the saved chart's style part says {0}", detail.StyleId);
+                    evidence += string.Format("; the saved chart's style part says {0}", detail.StyleId);
                 }
             }
 
             // A gallery position is not matched against an internal id; the note only points it out.
             if (expected < 100 && chart.ChartStyle.Value >= 200)
             {
-                was += "; note: COM reports internal style IDs (201+), not gallery positions";
+                evidence += "; note: COM reports internal style IDs (201+), not gallery positions";
             }
 
-            check.Add(false, was + ".");
+            check.Add(false, evidence + ".");
         }
 
         private int? ExpectedStyle(ValidatorRule rule)

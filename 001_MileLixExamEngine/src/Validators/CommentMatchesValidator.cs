@@ -129,8 +129,8 @@ namespace MileLix.ExamEngine.Validators
             var kindWord = kind == "note" ? "note" : kind == "comment" ? "comment" : "note or comment";
             // Null (exists left out) counts as true: detail checks imply the comment must be
             // there.
-            var expectTrue = exists != false;
-            var expectedText = expectTrue
+            var expectComment = exists != false;
+            var expectedText = expectComment
                 ? "Expected a " + kindWord + " on " + worksheet + "!" + cell +
                   (text != null ? " saying '" + text + "'" :
                    textContains != null ? " containing '" + textContains + "'" : string.Empty) +
@@ -151,8 +151,8 @@ namespace MileLix.ExamEngine.Validators
             {
                 return CouldNotRead(rule, "the notes and comments of '" + worksheet + "' (" + ex.Message + ")", expectedText);
             }
-            // Null means no saved workbook could be read, so the result is inconclusive rather
-            // than a fail.
+            // Null means no saved workbook could be read, so the result is reported as unreadable
+            // (CouldNotRead, a Fail that says so).
             if (comments == null)
             {
                 return CouldNotRead(rule,
@@ -167,7 +167,7 @@ namespace MileLix.ExamEngine.Validators
 
             // Only comments of the requested kind count here, so with kind "note" a threaded
             // comment left on the cell still passes.
-            if (!expectTrue)
+            if (!expectComment)
             {
                 return onCell.Count == 0
                     ? Pass(rule, cell + " has no " + kindWord + ".")

@@ -89,27 +89,27 @@ namespace MileLix.ExamEngine.Validators
                     "Expected target.rangeReference: the range the rule must no longer apply to.");
             }
             var valuesKept = GetAdditionalRaw(rule.Expected, "valuesKept");
-            A1Range kept = null;
+            A1Range keptRange = null;
             object[,] keptGrid = null;
             if (valuesKept != null)
             {
-                kept = A1Range.Parse(range);
+                keptRange = A1Range.Parse(range);
                 // Whole columns or rows have no fixed size for the grid of kept values.
-                if (kept == null || kept.IsWholeColumns || kept.IsWholeRows)
+                if (keptRange == null || keptRange.IsWholeColumns || keptRange.IsWholeRows)
                 {
                     return Misconfigured(rule,
                         "expected.valuesKept needs a target range such as \"C4:C28\" (got '" + range + "').",
                         "Expected a bounded target range.");
                 }
-                var rows = kept.Row2 - kept.Row1 + 1;
-                var columns = kept.Column2 - kept.Column1 + 1;
+                var rows = keptRange.Row2 - keptRange.Row1 + 1;
+                var columns = keptRange.Column2 - keptRange.Column1 + 1;
                 // The grid must be exactly rows by columns of the target, e.g. C4:C28 needs 25
                 // rows of 1 value.
                 keptGrid = RangeValuesMatchesValidator.ExpectedGrid(valuesKept, rows, columns, out var problem);
                 if (keptGrid == null)
                 {
                     return Misconfigured(rule, "expected.valuesKept: " + problem,
-                        string.Format("Expected {0} row(s) of {1} value(s) for {2}.", rows, columns, kept.Address));
+                        string.Format("Expected {0} row(s) of {1} value(s) for {2}.", rows, columns, keptRange.Address));
                 }
             }
 
@@ -123,7 +123,7 @@ namespace MileLix.ExamEngine.Validators
             var result = CheckRules(excel, rule, worksheet, range, exp, op, value1, rulesCleared, what, expectedDescription);
             // The rule check runs first; the values can only turn a result into a fail, never into
             // a pass.
-            return keptGrid != null ? GateOnValues(excel, rule, worksheet, kept, keptGrid, result, expectedDescription)
+            return keptGrid != null ? GateOnValues(excel, rule, worksheet, keptRange, keptGrid, result, expectedDescription)
                                     : result;
         }
 
@@ -143,8 +143,8 @@ namespace MileLix.ExamEngine.Validators
             {
                 return CouldNotRead(rule, "the values of " + range.Address + " on '" + worksheet + "' (" + ex.Message + ")", expected);
             }
-            // A grid of another shape cannot be compared cell by cell, so the result is
-            // inconclusive rather than a fail.
+            // A grid of another shape cannot be compared cell by cell, so the result is reported
+            // as unreadable (CouldNotRead, a Fail that says so).
             if (actual == null || actual.GetLength(0) != rows || actual.GetLength(1) != columns)
             {
                 return CouldNotRead(rule, "the values of " + range.Address + " on '" + worksheet + "'", expected);
@@ -300,9 +300,9 @@ namespace MileLix.ExamEngine.Validators
                 }
                 // Both sides are normalised, so "greaterThan" on the rule matches "gt" or ">" in
                 // the expectation.
-                var ops = ComparisonOperators.Normalize(cf.Operator);
+                var actualOp = ComparisonOperators.Normalize(cf.Operator);
                 var wanted = ComparisonOperators.Normalize(op);
-                if (ops != wanted)
+                if (actualOp != wanted)
                 {
                     return false;
                 }

@@ -357,11 +357,11 @@ namespace MileLix.ExamEngine.Validators
                 if (MileLix.ExamEngine.Scoring.RelativeFormulaComparer.TryMatch(actual, e.Formula, out int? dr, out int? dc))
                 {
                     bool ruleTopLeftParsed = TryTopLeft(cf.Range, out int topRow, out int topCol);
-                    bool FormulaFromFile = cf.FormulaFromFile == true;
+                    bool formulaFromFile = cf.FormulaFromFile == true;
                     // Without a reliable anchor (active sheet with a known
                     // active cell and a known rule address) the offset is
                     // accepted as is, unless the formula came from the file.
-                    bool viaActiveFallback = !FormulaFromFile && (cf.SheetIsActive != true || cf.ActiveCellRow == null || cf.AppliesToRow == null);
+                    bool anchorUnknown = !formulaFromFile && (cf.SheetIsActive != true || cf.ActiveCellRow == null || cf.AppliesToRow == null);
                     // The offset base prefers the parsed top-left of cf.Range. Otherwise it uses
                     // AppliesToRow/Column, and failing that 0, so an unknown base compares the
                     // offset against the absolute anchor.
@@ -379,7 +379,7 @@ namespace MileLix.ExamEngine.Validators
                     // AppliesTo anchor. Second, the formula was not read from the file, the anchor
                     // is reliable, and the offset fits the active cell instead. Third, the anchor
                     // is unreliable, in which case any offset is accepted.
-                    if (AnchoredAt(cf.AppliesToRow, cf.AppliesToColumn) || (!FormulaFromFile && !viaActiveFallback && AnchoredAt(cf.ActiveCellRow, cf.ActiveCellColumn)) || viaActiveFallback)
+                    if (AnchoredAt(cf.AppliesToRow, cf.AppliesToColumn) || (!formulaFromFile && !anchorUnknown && AnchoredAt(cf.ActiveCellRow, cf.ActiveCellColumn)) || anchorUnknown)
                     {
                         ok = true;
                         how = "equivalent to the expected formula";

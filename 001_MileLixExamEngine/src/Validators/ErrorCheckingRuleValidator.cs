@@ -24,14 +24,14 @@ namespace MileLix.ExamEngine.Validators
         private static Dictionary<string, string> BuildAliases()
         {
             // Each option name maps to itself, lowercased, next to its aliases.
-            var key = new Dictionary<string, string>(StringComparer.Ordinal);
+            var byAlias = new Dictionary<string, string>(StringComparer.Ordinal);
             void Add(string option, string[] aliases)
             {
                 // The canonical name is also registered lowercased, so "backgroundchecking" maps
                 // to "BackgroundChecking".
-                key[option.ToLowerInvariant()] = option;
+                byAlias[option.ToLowerInvariant()] = option;
                 foreach (string a in aliases)
-                    key[a] = option;                                             // normalized: already lowercased
+                    byAlias[a] = option;                                         // normalized: already lowercased
             }
             Add(
                 "BackgroundChecking",
@@ -113,7 +113,7 @@ namespace MileLix.ExamEngine.Validators
                 }
             );
             Add("MisleadingNumberFormats", new[] { "misleadingnumberformat", "numberformatsmisleading" });
-            return key;
+            return byAlias;
         }
 
         protected override TaskResult ValidateCore(IExcelBridge excel, ValidatorRule rule)

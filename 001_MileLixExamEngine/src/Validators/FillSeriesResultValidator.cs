@@ -50,27 +50,27 @@ namespace MileLix.ExamEngine.Validators
                 // earns no partial credit.
                 if (empty > 0) return Fail(rule, string.Format("{0} of {1} cells in {2} are empty — the series was not filled.", empty, cells.Count, range), intent);
 
-                int total = 0, tPass = 0; var ev = new List<string>();
+                int total = 0, passed = 0; var notes = new List<string>();
                 if (values != null && values.Count > 0)
                 {
-                    total++; string why; if (ValuesMatch(cells, values, out why)) tPass++; ev.Add(why);
+                    total++; string why; if (ValuesMatch(cells, values, out why)) passed++; notes.Add(why);
                 }
                 // A dateUnit alone implies a date series; the date check then replaces the numeric
                 // one, so stepValue applies to dates, not numbers.
                 if ((seriesType ?? string.Empty).Trim().Equals("Date", StringComparison.OrdinalIgnoreCase) || !string.IsNullOrWhiteSpace(dateUnit))
                 {
-                    total++; string why; if (DateSeriesMatches(cells, dateUnit, hasStep ? step : 1d, out why)) tPass++; ev.Add(why);
+                    total++; string why; if (DateSeriesMatches(cells, dateUnit, hasStep ? step : 1d, out why)) passed++; notes.Add(why);
                 }
                 else if (!string.IsNullOrWhiteSpace(seriesType) || hasStep)
                 {
                     total++; string why;
-                    if (NumericSeriesMatches(cells, (seriesType ?? string.Empty).Trim().Equals("Growth", StringComparison.OrdinalIgnoreCase), hasStep ? (double?)step : null, out why)) tPass++; ev.Add(why);
+                    if (NumericSeriesMatches(cells, (seriesType ?? string.Empty).Trim().Equals("Growth", StringComparison.OrdinalIgnoreCase), hasStep ? (double?)step : null, out why)) passed++; notes.Add(why);
                 }
                 if (!string.IsNullOrWhiteSpace(pattern))
                 {
-                    total++; string why; if (PatternSeriesMatches(cells, pattern, hasStep ? step : 1d, out why)) tPass++; ev.Add(why);
+                    total++; string why; if (PatternSeriesMatches(cells, pattern, hasStep ? step : 1d, out why)) passed++; notes.Add(why);
                 }
-                return Score(rule, tPass, total, string.Join(" ", ev), intent);
+                return Score(rule, passed, total, string.Join(" ", notes), intent);
             }
             catch (Exception ex) { return Fail(rule, "Error validating fill series in " + range + ": " + ex.Message, intent); }
         }

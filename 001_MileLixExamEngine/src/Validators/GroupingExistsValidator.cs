@@ -81,7 +81,7 @@ namespace MileLix.ExamEngine.Validators
                     ok = rowOk || colOk;
                     // Only the notes from the passing axis are kept; when neither axis passes,
                     // both sets explain the failure.
-                    notes.AddRange(rowOk ? (IEnumerable<string>)rows : colOk ? (IEnumerable<string>)cols : rows.Concat(cols));
+                    notes.AddRange(rowOk ? rows : colOk ? cols : rows.Concat(cols));
                     // The axis that passed picks which hidden flag is compared; when no direction
                     // is known the row flag is used.
                     direction = rowOk ? "Rows" : colOk ? "Columns" : null; // for hidden check below

@@ -194,7 +194,7 @@ namespace MileLix.ExamEngine.Validators
             // 3. Is there one at all.
             bool? hasHeader;
             // TryBoolKey reports a non-boolean value through problem but parsing continues, so
-            // later keys can still add checks; the last problem recorded is what is returned.
+            // later keys can still add checks; the first problem recorded is what is returned.
             if (TryBoolKey(e, "hasHeader", out hasHeader, ref problem))
             {
                 bool wanted = hasHeader.Value;

@@ -114,8 +114,8 @@ namespace MileLix.ExamEngine.Validators
             // 3. The links, from the saved copy of the workbook.
             // ------------------------------------------------------------------
             List<HyperlinkInfo> links;
-            // A read failure is reported as unreadable, never as a missing link, so the learner is
-            // not failed on an inspection that did not happen.
+            // A read failure is reported as unreadable (CouldNotRead, a Fail that says so), never
+            // as a missing link.
             try { links = excel.GetHyperlinks(worksheet); }
             catch (Exception ex)
             {

@@ -90,7 +90,7 @@ namespace MileLix.ExamEngine.Validators
 
             // ----------------------------------------------------------------
             // 2. Compile BEFORE reading Excel, so a bad pattern is caught even on a
-            //    workbook that cannot be read (scored as misconfiguration, not a fail).
+            //    workbook that cannot be read (scored as misconfiguration, not as unreadable).
             // ----------------------------------------------------------------
             List<KeyValuePair<string, System.Text.RegularExpressions.Regex>> mustAppear =
                 new List<KeyValuePair<string, System.Text.RegularExpressions.Regex>>();
@@ -159,8 +159,9 @@ namespace MileLix.ExamEngine.Validators
             if (copies.Count == 0)
             {
                 // A module the reader could not enumerate might hold the very copy this
-                // verdict says is missing: the case is reported as not proven rather
-                // than Fail.
+                // verdict says is missing: the case is reported as unreadable and not
+                // proven missing (CouldNotRead, a Fail that says so) rather than as a
+                // missing macro.
                 if (code.UnreadableModules != null && code.UnreadableModules.Count > 0)
                     return CouldNotRead(rule, "modules " + string.Join(", ", code.UnreadableModules) +
                                         " of the VBA project, so macro '" + macroName + "' is not proven missing",
@@ -249,11 +250,11 @@ namespace MileLix.ExamEngine.Validators
         private static string CheckName(string kind, int oneBasedIndex, List<string> patterns, List<string> labels)
         {
             // labels may be empty; a blank label falls back to the pattern, shown between slashes.
-            string index = labels.Count >= oneBasedIndex && !string.IsNullOrWhiteSpace(labels[oneBasedIndex - 1])
+            string label = labels.Count >= oneBasedIndex && !string.IsNullOrWhiteSpace(labels[oneBasedIndex - 1])
                 ? labels[oneBasedIndex - 1].Trim()
                 : "/" + Shorten(patterns[oneBasedIndex - 1]) + "/";
 
-            return string.Format("{0} {1} of {2} ({3})", kind, oneBasedIndex, patterns.Count, index);
+            return string.Format("{0} {1} of {2} ({3})", kind, oneBasedIndex, patterns.Count, label);
         }
 
         private static string Shorten(string pattern)

@@ -90,8 +90,8 @@ namespace MileLix.ExamEngine.Validators
 
             // Each check adds exactly one pass/fail line to the tally, so a rule fails on any
             // single mismatch and reports every one of them.
-            foreach (var check_ in spec.Checks)
-                check_(layout.PageSetup, check);
+            foreach (var addCheck in spec.Checks)
+                addCheck(layout.PageSetup, check);
         }
 
         // ------------------------------------------------------------------ expected -------------

@@ -8,7 +8,7 @@ using MileLix.Contracts.Interfaces;
 namespace MileLix.ExamEngine.Validators
 {
     /// <summary>
-    /// Usage.PivotTableFieldSettings — checks the settings of one PivotTable field (Op12): the aggregation
+    /// Usage.PivotTableFieldSettings — checks the settings of one PivotTable field: the aggregation
     /// of a value field (eg "summarised by Count of Sex"), or the row/column/filter field's report layout
     /// (Compact/Outline/Tabular), blank-line-after-each-item and subtotal settings, and field sort order.
     ///

@@ -9,7 +9,7 @@ namespace MileLix.ExamEngine.Validators
 {
     /// <summary>
     /// UserInterface.QuickAccessToolbarMatches — checks that the requested commands are on this workbook's own
-    /// Quick Access Toolbar (Op13): <see cref="IExcelBridge.GetQuickAccessToolbar"/> reads the workbook customisation saved in the
+    /// Quick Access Toolbar: <see cref="IExcelBridge.GetQuickAccessToolbar"/> reads the workbook customisation saved in the
     /// candidate's file. A workbook without a toolbar customisation of its own fails; otherwise each requested
     /// command is one check.
     ///

@@ -9,7 +9,7 @@ namespace MileLix.ExamEngine.Validators
 {
     /// <summary>
     /// Formatting.RangeNumberFormat — checks the number format applied to a cell, a range, or each cell of a
-    /// table column (Op9), reading it through the bridge.
+    /// table column, reading it through the bridge.
     ///
     /// Config — exactly one of a target range/cell, a single column, or several columns:
     /// <code>
@@ -116,12 +116,12 @@ namespace MileLix.ExamEngine.Validators
 
             foreach (var s in segments)
             {
-                if (NumberFormatComparer.Matches(s.NumberFormat, expectedFormat, allowAccounting, out var why2)) continue;
+                if (NumberFormatComparer.Matches(s.NumberFormat, expectedFormat, allowAccounting, out var mismatchReason)) continue;
                 // Segment offsets are relative to the range's top-left cell, the same origin used
                 // by the values array.
                 if (haveValues && !rangeEmpty && AllEmpty(values, s.RowOffset, s.ColumnOffset, s.RowCount, s.ColumnCount))
                     continue; // blank cells in the used block keep their own format — allowed
-                why = $"{s.Address} has format '{s.NumberFormat}' ({why2}).";
+                why = $"{s.Address} has format '{s.NumberFormat}' ({mismatchReason}).";
                 return false;
             }
             why = segments.Count == 1

@@ -11,8 +11,8 @@ using Newtonsoft.Json.Linq;
 namespace MileLix.ExamEngine.Validators
 {
     /// <summary>
-    /// RangeValues.Matches — checks the cached values of a small bounded range on a worksheet, cell by cell
-    /// (Op10): the labels and figures of a small support table, or a stored constant (a copied-out block) that
+    /// RangeValues.Matches — checks the cached values of a small bounded range on a worksheet, cell by cell:
+    /// the labels and figures of a small support table, or a stored constant (a copied-out block) that
     /// must no longer hold formulas.
     ///
     /// <para><c>expected.values</c> is either an array of rows (<c>[[1,2],[3,4]]</c>) matching the range's shape, or
@@ -132,8 +132,8 @@ namespace MileLix.ExamEngine.Validators
             var grid = new object[rows, cols];
             // An empty array falls through to the flat branch, where it only fits a range of zero
             // cells, which the range parsing never yields.
-            bool anyRow = arr.Count > 0 && arr.All(t => t is JArray);
-            if (anyRow)
+            bool allRows = arr.Count > 0 && arr.All(t => t is JArray);
+            if (allRows)
             {
                 if (arr.Count != rows || arr.Any(t => ((JArray)t).Count != cols))
                 {

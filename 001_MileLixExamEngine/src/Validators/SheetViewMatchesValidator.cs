@@ -91,26 +91,26 @@ namespace MileLix.ExamEngine.Validators
                     v.View + " view (expected " + want + ")."));
             }
 
-            bool? want2;
-            // TryBoolKey records a bad value in problem but parsing continues, so the last bad
+            bool? flag;
+            // TryBoolKey records a bad value in problem but parsing continues, so the first bad
             // key's message is the one returned.
-            if (TryBoolKey(e, "showFormulas", out want2, ref problem))
+            if (TryBoolKey(e, "showFormulas", out flag, ref problem))
             {
-                bool want = want2.Value;
+                bool want = flag.Value;
                 described.Add(want ? "formulas shown" : "formula results shown");
                 checks.Add((v, t) => t.Add(v.ShowFormulas == want,
                     "Show Formulas " + (v.ShowFormulas ? "on" : "off") + " (expected " + (want ? "on" : "off") + ")."));
             }
-            if (TryBoolKey(e, "showGridlines", out want2, ref problem))
+            if (TryBoolKey(e, "showGridlines", out flag, ref problem))
             {
-                bool want = want2.Value;
+                bool want = flag.Value;
                 described.Add(want ? "gridlines shown" : "gridlines hidden");
                 checks.Add((v, t) => t.Add(v.ShowGridLines == want,
                     "gridlines " + (v.ShowGridLines ? "shown" : "hidden") + " (expected " + (want ? "shown" : "hidden") + ")."));
             }
-            if (TryBoolKey(e, "showHeadings", out want2, ref problem))
+            if (TryBoolKey(e, "showHeadings", out flag, ref problem))
             {
-                bool want = want2.Value;
+                bool want = flag.Value;
                 described.Add(want ? "headings shown" : "headings hidden");
                 checks.Add((v, t) => t.Add(v.ShowHeadings == want,
                     "headings " + (v.ShowHeadings ? "shown" : "hidden") + " (expected " + (want ? "shown" : "hidden") + ")."));
@@ -125,9 +125,9 @@ namespace MileLix.ExamEngine.Validators
                     "zoom " + v.ZoomScale + "% (expected " + zoom + "%)."));
             }
 
-            if (TryBoolKey(e, "freezePanes", out want2, ref problem))
+            if (TryBoolKey(e, "freezePanes", out flag, ref problem))
             {
-                bool want = want2.Value;
+                bool want = flag.Value;
                 described.Add(want ? "panes frozen" : "panes not frozen");
                 checks.Add((v, t) => t.Add(IsFrozen(v) == want,
                     DescribePanes(v) + " (expected " + (want ? "frozen panes" : "no frozen panes") + ")."));
@@ -135,7 +135,7 @@ namespace MileLix.ExamEngine.Validators
 
             int rows;
             // Upper bounds are the sheet limits: 1,048,576 rows and 16,384 columns.
-            if (TryIntKey(e, "frozenRows", 0, 1048576, out rows, ref problem))
+            if (TryIntKey(e, "frozenRows", 0, A1Range.MaxRow, out rows, ref problem))
             {
                 described.Add(rows + " top row(s) frozen");
                 checks.Add((v, t) =>
@@ -145,7 +145,7 @@ namespace MileLix.ExamEngine.Validators
                 });
             }
             int cols;
-            if (TryIntKey(e, "frozenColumns", 0, 16384, out cols, ref problem))
+            if (TryIntKey(e, "frozenColumns", 0, A1Range.MaxColumn, out cols, ref problem))
             {
                 described.Add(cols + " left column(s) frozen");
                 checks.Add((v, t) =>
@@ -176,9 +176,9 @@ namespace MileLix.ExamEngine.Validators
             }
 
             bool? split = null;
-            if (TryBoolKey(e, "split", out want2, ref problem))
+            if (TryBoolKey(e, "split", out flag, ref problem))
             {
-                bool want = want2.Value;
+                bool want = flag.Value;
                 split = want;
                 described.Add(want ? "window split" : "window not split");
                 checks.Add((v, t) => t.Add(IsSplit(v) == want,
@@ -300,13 +300,13 @@ namespace MileLix.ExamEngine.Validators
                 int top, left;
                 TopLeft(v, out top, out left);
                 // Last frozen row: top 3 with ySplit 2 gives rows 3-4.
-                int rowsFrozen = top + (int)Math.Round(v.YSplit) - 1;
-                int columnsFrozen = left + (int)Math.Round(v.XSplit) - 1;
+                int lastFrozenRow = top + (int)Math.Round(v.YSplit) - 1;
+                int lastFrozenColumn = left + (int)Math.Round(v.XSplit) - 1;
                 string rows = v.YSplit < 1 ? "no rows"
-                    : (rowsFrozen == top ? "row " + top : "rows " + top + "-" + rowsFrozen);
+                    : (lastFrozenRow == top ? "row " + top : "rows " + top + "-" + lastFrozenRow);
                 string columns = v.XSplit < 1 ? "no columns"
-                    : (columnsFrozen == left ? "column " + A1Range.ColumnName(left)
-                                             : "columns " + A1Range.ColumnName(left) + "-" + A1Range.ColumnName(columnsFrozen));
+                    : (lastFrozenColumn == left ? "column " + A1Range.ColumnName(left)
+                                                : "columns " + A1Range.ColumnName(left) + "-" + A1Range.ColumnName(lastFrozenColumn));
                 return "panes frozen at " + FreezeCell(v) + " (" + rows + ", " + columns + ")";
             }
             if (IsSplit(v))

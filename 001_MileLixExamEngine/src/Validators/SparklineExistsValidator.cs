@@ -153,12 +153,12 @@ namespace MileLix.ExamEngine.Validators
                     // A sparkline's location may itself be a range, so containment is tested
                     // rather than equality; one sparkline covering several cells is added once per
                     // cell it covers.
-                    var cell2 = sparklines.FirstOrDefault(s =>
+                    var sparkline = sparklines.FirstOrDefault(s =>
                     {
                         var at = A1Range.Parse(s.Location);
                         return at != null && at.Contains(row, col);
                     });
-                    if (cell2 == null)
+                    if (sparkline == null)
                     {
                         // At most six distinct locations are listed to keep the message short.
                         var having = sparklines.Count == 0 ? "the sheet has none"
@@ -168,7 +168,7 @@ namespace MileLix.ExamEngine.Validators
                             $"No sparkline in {A1Range.CellName(row, col)} on '{sheet}' ({having}).",
                             expectedDesc);
                     }
-                    found.Add(cell2);
+                    found.Add(sparkline);
                 }
             }
 

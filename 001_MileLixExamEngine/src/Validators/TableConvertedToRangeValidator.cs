@@ -131,8 +131,8 @@ namespace MileLix.ExamEngine.Validators
                     return CouldNotRead(rule, "the header row " + headerRange + " (" + ex.Message + ")", expectation);
                 }
 
-                // A header read of the wrong width is treated as unreadable, not as a mismatch, so
-                // the candidate is not marked down for a read problem.
+                // A header read of the wrong width is reported as unreadable (CouldNotRead, a Fail
+                // that says so) rather than as a header mismatch.
                 if (values == null || values.GetLength(0) < 1 || values.GetLength(1) != headers.Count)
                 {
                     return CouldNotRead(rule, "the header row " + headerRange + " on '" + worksheet + "'", expectation);

@@ -84,7 +84,6 @@ namespace MileLix.ExamEngine.Validators
                 evidence.Add("Table '" + tableInfo.Name + "' exists.");
 
                 List<string> columnNames = GetAdditionalStringList(rule.Expected, "columnNames");
-                string columnNamesStr = columnNames == null ? null : string.Join(", ", columnNames);
                 if (columnNames != null && columnNames.Count > 0)
                 {
                     total++;
@@ -100,7 +99,7 @@ namespace MileLix.ExamEngine.Validators
                     else
                     {
                         string actual = tableInfo.ColumnNames != null ? string.Join(", ", tableInfo.ColumnNames) : "(none)";
-                        evidence.Add("Columns [" + actual + "] do not match expected [" + columnNamesStr + "].");
+                        evidence.Add("Columns [" + actual + "] do not match expected [" + string.Join(", ", columnNames) + "].");
                     }
                 }
 

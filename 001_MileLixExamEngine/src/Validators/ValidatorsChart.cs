@@ -267,8 +267,8 @@ namespace MileLix.ExamEngine.Validators
 
             // Try adding/removing the xl prefix variations
             var withoutPrefix = t.StartsWith("xl", StringComparison.OrdinalIgnoreCase) ? t.Substring(2) : t;
-            if (ByName.TryGetValue("xl" + withoutPrefix, out var fixed1))
-                return ByValue[fixed1];
+            if (ByName.TryGetValue("xl" + withoutPrefix, out var prefixedValue))
+                return ByValue[prefixedValue];
 
             // Try alias table
             if (Aliases.TryGetValue(withoutPrefix, out var aliased))
@@ -297,8 +297,7 @@ namespace MileLix.ExamEngine.Validators
 
         public static bool IsCombo(string chartType)
         {
-            var n = Normalize(chartType);
-            return string.Equals(n, "xlCombo", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Normalize(chartType), "xlCombo", StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -413,8 +412,7 @@ namespace MileLix.ExamEngine.Validators
     /// Base for the chart-query rules. Charts live in chartsheets and embedded chart objects, so all
     /// chart validators gather the worksheet's charts at once (optionally narrowed to one chart name),
     /// then express their expectation as a graded set of checks against a single chart - falling back
-    /// to the best-scoring chart when no one chart satisfies everything, exactly like
-    /// <see cref="CellFormatValidator"/> does for cells.
+    /// to the best-scoring chart when no one chart satisfies everything.
     /// </summary>
     public abstract class ChartValidatorBase : ValidatorBase
     {

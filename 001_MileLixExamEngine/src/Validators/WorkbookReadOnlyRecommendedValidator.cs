@@ -41,8 +41,8 @@ namespace MileLix.ExamEngine.Validators
                 : "Expected the workbook NOT to be set to Always Open Read-Only (read-only recommended).";
 
             ReadOnlyRecommendedInfo info;
-            // Any read failure is reported as unreadable, not as a fail, so a broken bridge never
-            // counts against the student.
+            // Any read failure is reported as unreadable (CouldNotRead, a Fail that says so)
+            // rather than as a wrong setting.
             try { info = excel.GetReadOnlyRecommended(); }
             catch (Exception ex)
             {

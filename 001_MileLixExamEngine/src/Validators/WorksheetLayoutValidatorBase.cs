@@ -48,7 +48,7 @@ namespace MileLix.ExamEngine.Validators
             }
 
             // A null layout is read as "no saved copy could be read", and is reported as
-            // unreadable, not failed.
+            // unreadable (CouldNotRead, a Fail that says so).
             if (layout == null)
                 return CouldNotRead(rule,
                     $"the layout of '{requested}' " +
