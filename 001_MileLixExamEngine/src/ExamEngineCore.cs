@@ -344,7 +344,7 @@ public class ExamEngineCore : IExamEngine
         List<string> evidenceParts = new List<string>();
         List<string> expectedParts = new List<string>();
         bool allPassed = true;
-        bool anyPartial = false;
+        bool anyCredit = false;
 
         // A task without validators is a Fail worth 0 of 0 points, so it cannot affect the totals.
         if (task?.Validators == null || task.Validators.Count == 0)
@@ -385,11 +385,11 @@ public class ExamEngineCore : IExamEngine
                 {
                     // A Pass alone also sets this flag, so a task where some validators pass and
                     // the rest fail with 0 points is graded Partial, not Fail.
-                    anyPartial = true;
+                    anyCredit = true;
                 }
                 else if (validatorResult.Result == GradeResult.Partial)
                 {
-                    anyPartial = true;
+                    anyCredit = true;
                     allPassed = false;
                 }
                 else
@@ -419,7 +419,7 @@ public class ExamEngineCore : IExamEngine
         {
             taskGradeResult = GradeResult.Pass;
         }
-        else if (anyPartial || pointsEarned > 0)
+        else if (anyCredit || pointsEarned > 0)
         {
             taskGradeResult = GradeResult.Partial;
         }

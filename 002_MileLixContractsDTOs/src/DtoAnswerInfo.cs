@@ -136,7 +136,7 @@ namespace MileLix.Contracts.DTOs
         /// </summary>
         [JsonProperty("reference")] public string Reference { get; set; }
 
-        /// <summary>"threaded" - новый комментарий, "note" - устаревшая заметка.</summary>
+        /// <summary>"comment" - новый комментарий, "note" - устаревшая заметка.</summary>
         [JsonProperty("kind")] public string Kind { get; set; }
 
         /// <summary>

@@ -136,7 +136,7 @@ public static class ChartDetailXmlReader
             info.HasDataTable = true;
             info.DataTableShowsLegendKeys = Bool(OoxmlPackage.Children(table, "showKeys").FirstOrDefault()) == true;
         }
-        var defaultAxisIds = new HashSet<string>(StringComparer.Ordinal);
+        var primaryAxisIds = new HashSet<string>(StringComparer.Ordinal);
         bool first = true;
         // Every plot group (barChart, lineChart ...) holds its own series and its own
         // group-level dLbls default, which a series without its own dLbls takes.
@@ -152,7 +152,7 @@ public static class ChartDetailXmlReader
                     string value = OoxmlPackage.Attr(axId, "val");
                     if (value != null)
                     {
-                        defaultAxisIds.Add(value);
+                        primaryAxisIds.Add(value);
                     }
                 }
                 first = false;
@@ -186,7 +186,7 @@ public static class ChartDetailXmlReader
             info.Axes.Add(new ChartAxisDetailInfo
             {
                 Kind = kind,
-                Primary = id != null && defaultAxisIds.Contains(id),
+                Primary = id != null && primaryAxisIds.Contains(id),
                 Position = OoxmlPackage.Attr(OoxmlPackage.Children(axis, "axPos").FirstOrDefault(), "val"),
                 Deleted = Bool(OoxmlPackage.Children(axis, "delete").FirstOrDefault()) == true,
                 MajorGridlines = OoxmlPackage.Children(axis, "majorGridlines").Any(),
@@ -279,8 +279,8 @@ public static class ChartDetailXmlReader
     private static string SeriesName(XElement ser)
     {
         XElement tx = OoxmlPackage.Children(ser, "tx").FirstOrDefault();
-        // Only the cached value is read, so a series name given as a literal or with no cache is
-        // null.
+        // The first c:v under c:tx is read: a literal name or a c:strRef's cached value. A
+        // reference with no cache gives null.
         XElement v = tx == null ? null : OoxmlPackage.Descendants(tx, "v").FirstOrDefault();
         return v == null ? null : v.Value;
     }

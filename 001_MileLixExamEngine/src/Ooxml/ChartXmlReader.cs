@@ -10,7 +10,7 @@ namespace MileLix.ExamEngine.Ooxml
     /// <summary>
     /// Reads OOXML chart parts (<c>xl/charts/chartN.xml</c>) reached through a sheet's drawings.
     ///
-    /// Reads, per chart, the y-error-bar settings of each data series — direction,
+    /// Reads, per chart, the error-bar settings (x and y) of each data series — direction,
     /// bar type and value type — together with the series name.
     /// </summary>
     public static class ChartXmlReader

@@ -25,10 +25,9 @@ namespace MileLix.ExamEngine.Ooxml
                 if (xml == null || xml.Root == null) return result;
 
                 var hyperlinks = OoxmlPackage.Children(xml.Root, "hyperlinks").FirstOrDefault();
-                var hyperlinkElements = OoxmlPackage.Children(hyperlinks, "hyperlink");
                 // Materialised because the elements are enumerated twice, once to collect cells
                 // and once to build results.
-                var elements = hyperlinkElements.ToList();
+                var elements = OoxmlPackage.Children(hyperlinks, "hyperlink").ToList();
                 if (elements.Count == 0) return result;
 
                 // External targets live in the sheet part's relationship file.

@@ -70,8 +70,8 @@ namespace MileLix.ExamEngine.Ooxml
                            | (ulong)(counter >> 24) << 32
                            | 0x80000000UL;
 
-                // Zero padding up to the length word; it must be cleared each round because
-                // Compress overwrote only words 16-79, but this keeps the block exact.
+                // Zero padding up to the length word. Compress never touches words 9-14, so they
+                // stay zero; clearing them each round just keeps the block explicit.
                 for (var i = 9; i <= 14; i++) block[i] = 0UL;
                 // Message length in bits: 68 bytes * 8 = 544. The upper 64 bits of the 128-bit
                 // length field (word 14) stay zero.

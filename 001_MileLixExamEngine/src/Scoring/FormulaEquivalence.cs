@@ -322,8 +322,8 @@ namespace MileLix.ExamEngine.Scoring
                                     throw new FormatException("Unterminated argument list.");
                                 }
 
-                                // The separator is consumed before it is checked, so the error
-                                // that follows reports the token after the bad one.
+                                // The separator is consumed before it is checked; anything other
+                                // than ',' or ')' throws.
                                 _pos++;
                                 if (separator.Kind == TokenKind.RParen)
                                 {
@@ -1060,38 +1060,33 @@ namespace MileLix.ExamEngine.Scoring
 
             if (value is double)
             {
-                double direct = (double)value;
-                result = direct;
+                result = (double)value;
                 return true;
             }
 
             if (value is float)
             {
-                float fl = (float)value;
-                result = fl;
+                result = (float)value;
                 return true;
             }
 
             if (value is int)
             {
-                int i = (int)value;
-                result = i;
+                result = (int)value;
                 return true;
             }
 
             if (value is long)
             {
-                long l = (long)value;
-                result = l;
+                result = (long)value;
                 return true;
             }
 
             if (value is decimal)
             {
-                decimal m = (decimal)value;
                 // The cast to double can lose digits of a decimal beyond double precision; the
                 // tolerance absorbs that loss.
-                result = (double)m;
+                result = (double)(decimal)value;
                 return true;
             }
 
@@ -1594,8 +1589,7 @@ namespace MileLix.ExamEngine.Scoring
             {
                 // Each argument goes through Render rather than RenderBody, so a negated argument
                 // carries its NEG wrapper and stays distinct from the plain argument.
-                IEnumerable<string> args = call.Args.Select(Render);
-                List<string> argBodies = args.ToList();
+                List<string> argBodies = call.Args.Select(Render).ToList();
                 // Argument bodies are sorted only for the listed functions; every other call keeps
                 // its written argument order.
                 if (CommutativeFunctions.Contains(call.Name))
@@ -1622,9 +1616,9 @@ namespace MileLix.ExamEngine.Scoring
                         {
                             // Only = and <> are symmetric, so only their operands are ordered; A=B
                             // and B=A both render as EQ(A,B).
-                            bool symmetric = string.CompareOrdinal(l, r) <= 0;
+                            bool leftFirst = string.CompareOrdinal(l, r) <= 0;
                             return (binary.Op == "=" ? "EQ(" : "NE(") +
-                                (symmetric ? l + "," + r : r + "," + l) + ")";
+                                (leftFirst ? l + "," + r : r + "," + l) + ")";
                         }
                     case "<":
                         return "LT(" + l + "," + r + ")";

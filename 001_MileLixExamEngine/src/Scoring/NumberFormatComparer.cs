@@ -318,7 +318,7 @@ namespace MileLix.ExamEngine.Scoring
             // formats, and "General" must never be mistaken for the m codes.
             bool hasDate = false, hasTime = false, m = false;
 
-            bool underline = false;  // whether a * fill is present
+            bool hasFill = false;  // whether a * fill is present
             int i = 0;
 
             while (i < body.Length)
@@ -343,7 +343,7 @@ namespace MileLix.ExamEngine.Scoring
                 // "_x" adds padding the width of x, and "*x" repeats x to fill the cell; both skip
                 // the character after them. A fill is taken as the mark of an Accounting format.
                 if (c == '_') { i += 2; continue; }
-                if (c == '*') { underline = true; i += 2; continue; }
+                if (c == '*') { hasFill = true; i += 2; continue; }
 
                 if (c == '[')
                 {
@@ -517,8 +517,6 @@ namespace MileLix.ExamEngine.Scoring
             // A lone "m" or "mm" with no hours, seconds or date parts is read as a month.
             if (!hasDate && !hasTime && m && !hasDigit) hasDate = true; // bare "m" is a month
 
-            var datetime = dateTime.ToString();
-
             sig.Prefix = StripWhitespace(prefix.ToString());
             sig.Suffix = StripWhitespace(suffix.ToString());
 
@@ -526,12 +524,12 @@ namespace MileLix.ExamEngine.Scoring
             // and the numeric kinds are tried from the most specific (Scientific) down to plain
             // Number.
             if (general && !hasDigit) { sig.Category = "General"; }
-            else if ((hasDate || hasTime) && !hasDigit) { sig.Category = hasDate && hasTime ? "DateTime" : (hasDate ? "Date" : "Time"); sig.DateTimePattern = datetime; }
+            else if ((hasDate || hasTime) && !hasDigit) { sig.Category = hasDate && hasTime ? "DateTime" : (hasDate ? "Date" : "Time"); sig.DateTimePattern = dateTime.ToString(); }
             else if (at && !hasDigit) { sig.Category = "Text"; }
             else if (exponent) sig.Category = "Scientific";
             else if (fraction) sig.Category = "Fraction";
             else if (sig.Percent) sig.Category = "Percent";
-            else if (sig.CurrencySymbol != null) sig.Category = underline ? "Accounting" : "Currency";
+            else if (sig.CurrencySymbol != null) sig.Category = hasFill ? "Accounting" : "Currency";
             else if (hasDigit) sig.Category = "Number";
             else sig.Category = "Text";
 
