@@ -32,7 +32,7 @@ namespace MileLix.Launcher.ExcelBridge
             dynamic targetSheet = null;
             dynamic firstCell = null;
             dynamic cells = null;
-            dynamic abovCell = null;
+            dynamic aboveCell = null;
             try
             {
                 targetSheet = GetSheet(wb, sheetName);
@@ -44,8 +44,8 @@ namespace MileLix.Launcher.ExcelBridge
                 cells = targetSheet.Cells;
                 // Cells is 1-based, so row - 1 is the row directly above; the row <= 1 check keeps
                 // this index from reaching 0.
-                abovCell = cells[row - 1, col];
-                object val = abovCell.Value2;
+                aboveCell = cells[row - 1, col];
+                object val = aboveCell.Value2;
                 // Value2 may be a double, string or bool; invariant culture keeps numeric headers
                 // like 2.5 from turning into "2,5" on other locales.
                 string text = val != null ? Convert.ToString(val, System.Globalization.CultureInfo.InvariantCulture).Trim() : null;
@@ -61,7 +61,7 @@ namespace MileLix.Launcher.ExcelBridge
             {
                 // Release in reverse order of acquisition; any reference may still be null if an
                 // earlier step threw, so each release must cope with null.
-                ComCleanup.Release(abovCell);
+                ComCleanup.Release(aboveCell);
                 ComCleanup.Release(cells);
                 ComCleanup.Release(firstCell);
                 ComCleanup.Release(targetSheet);
@@ -111,8 +111,8 @@ namespace MileLix.Launcher.ExcelBridge
         /// </summary>
         public System.Collections.Generic.List<ErrorBarInfo> GetChartErrorBars(string worksheet)
         {
-            string tempPath;
-            var savedPath = SaveTemporaryCopy(out tempPath);
+            string copyError;
+            var savedPath = SaveTemporaryCopy(out copyError);
             // Null means no copy could be saved; callers get the same null as for a read failure.
             if (savedPath == null) return null;
 
@@ -134,8 +134,8 @@ namespace MileLix.Launcher.ExcelBridge
 
         public System.Collections.Generic.List<PivotTableDefinitionInfo> GetPivotTableDefinitions(string worksheet)
         {
-            string tempPath;
-            var savedPath = SaveTemporaryCopy(out tempPath);
+            string copyError;
+            var savedPath = SaveTemporaryCopy(out copyError);
             if (savedPath == null) return null;
 
             try

@@ -14,15 +14,15 @@ namespace MileLix.Launcher.ExcelBridge
         /// </summary>
         public List<NumberFormatSegment> GetNumberFormatSegments(string worksheet, string range, int maxCells)
         {
-            dynamic wb = null;
             dynamic ws = null;
+            dynamic wb = null;
             dynamic sel = null;
             dynamic rows = null;
             dynamic cols = null;
 
             try
             {
-                sel = GetRange(worksheet, range, out wb, out ws);
+                sel = GetRange(worksheet, range, out ws, out wb);
                 if (sel == null) return null;
 
                 rows = sel.Rows;
@@ -148,8 +148,8 @@ namespace MileLix.Launcher.ExcelBridge
                 ComCleanup.Release(cols);
                 ComCleanup.Release(rows);
                 ComCleanup.Release(sel);
-                ComCleanup.Release(wb);
                 ComCleanup.Release(ws);
+                ComCleanup.Release(wb);
             }
         }
 

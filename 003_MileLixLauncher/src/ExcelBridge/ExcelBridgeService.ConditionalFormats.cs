@@ -16,17 +16,17 @@ namespace MileLix.Launcher.ExcelBridge
         /// </summary>
         public List<ConditionalFormatInfo> GetConditionalFormats(string worksheet, string range)
         {
-            object workbook = null;
+            object sheet = null;
             dynamic target = null;
             dynamic formatConditions = null;
-            object engine = null;
+            object workbook = null;
 
             try
             {
                 // Trace breadcrumbs bracket range acquisition and FormatConditions.Count so a
                 // fault names the API step it came from.
                 ComTrace("CF " + worksheet + "!" + range + ": range");
-                target = GetRange(worksheet, range, out workbook, out engine);
+                target = GetRange(worksheet, range, out sheet, out workbook);
 
                 // A null range means the sheet or address could not be resolved, so null is
                 // returned instead of an empty list.
@@ -52,9 +52,9 @@ namespace MileLix.Launcher.ExcelBridge
 
                 // Resolved ONCE before the per-rule loop: sheet / cell state does not change
                 // between rules.
-                bool? c1SheetActive = null;
-                int? c1Row = null;
-                int? c1Col = null;
+                bool? sheetIsActive = null;
+                int? activeCellRow = null;
+                int? activeCellColumn = null;
                 dynamic activeSheet = null;
                 dynamic activeCell = null;
 
@@ -65,15 +65,15 @@ namespace MileLix.Launcher.ExcelBridge
                         activeSheet = App.ActiveSheet;
                         if (activeSheet != null)
                         {
-                            c1SheetActive = string.Equals((string)activeSheet.Name,
+                            sheetIsActive = string.Equals((string)activeSheet.Name,
                                 worksheet, StringComparison.OrdinalIgnoreCase);
                         }
 
                         activeCell = App.ActiveCell;
                         if (activeCell != null)
                         {
-                            c1Row = (int)activeCell.Row;
-                            c1Col = (int)activeCell.Column;
+                            activeCellRow = (int)activeCell.Row;
+                            activeCellColumn = (int)activeCell.Column;
                         }
                     }
                     catch
@@ -134,9 +134,9 @@ namespace MileLix.Launcher.ExcelBridge
 
                         // Every rule gets the same active sheet and cell values. They stay null
                         // when the lookup failed.
-                        info.SheetIsActive = c1SheetActive;
-                        info.ActiveCellRow = c1Row;
-                        info.ActiveCellColumn = c1Col;
+                        info.SheetIsActive = sheetIsActive;
+                        info.ActiveCellRow = activeCellRow;
+                        info.ActiveCellColumn = activeCellColumn;
                         try
                         {
                             dynamic rule = fc;
@@ -214,11 +214,11 @@ namespace MileLix.Launcher.ExcelBridge
             finally
             {
                 // Release runs on every exit path, including the early null returns. It releases
-                // each rule's objects first, then the collection, range, workbook and engine.
+                // each rule's objects first, then the collection, range, sheet and workbook.
                 ComCleanup.Release(formatConditions);
                 ComCleanup.Release(target);
+                ComCleanup.Release(sheet);
                 ComCleanup.Release(workbook);
-                ComCleanup.Release(engine);
             }
         }
     }

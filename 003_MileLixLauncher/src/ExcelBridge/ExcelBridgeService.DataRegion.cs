@@ -71,7 +71,7 @@ namespace MileLix.Launcher.ExcelBridge
                 rows = range.Rows;
                 // Only the first 500 used rows are checked, so subtotals placed below that are not
                 // detected.
-                int count = (int)Math.Min((int)rows.Count, 500);
+                int count = Math.Min((int)rows.Count, 500);
                 for (int i = 1; i <= count; i++)
                 {
                     dynamic r = null;

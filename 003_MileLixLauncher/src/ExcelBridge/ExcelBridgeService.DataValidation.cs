@@ -12,21 +12,21 @@ namespace MileLix.Launcher.ExcelBridge
     /// <summary>
     /// IExcelBridge — реальное подключение Excel Interop.
     /// Поток STA: все методы вызываются с UI-потока (web-message handler).
-    /// Все COM-объекты освобождаются в finally (Add-open-close-release.md).
+    /// Все COM-объекты освобождаются в finally.
     /// </summary>
     public partial class ExcelBridgeService : IExcelBridge
     {
-        // ===== Workbook/Sheet/Range (часть operation_excel.md) =====
+        // ===== Workbook/Sheet/Range =====
 
         public DataValidationInfo GetDataValidation(string worksheet, string range)
         {
             dynamic targetRange = null;
             object validationObj = null;
-            object workbook = null;
             object ws = null;
+            object workbook = null;
             try
             {
-                targetRange = GetRange(worksheet, range, out workbook, out ws);
+                targetRange = GetRange(worksheet, range, out ws, out workbook);
                 if (targetRange == null) return null;
 
                 validationObj = targetRange.Validation;
@@ -34,7 +34,7 @@ namespace MileLix.Launcher.ExcelBridge
                 // Reading Type throws when the range has no validation rule, so a failure here
                 // means "no rule" and the method returns null instead of an empty info.
                 try { type = (int)validationObj.GetType().InvokeMember("Type", System.Reflection.BindingFlags.GetProperty, null, validationObj, null); }
-                catch { return null; } // ячейка без правила — нормавльный случай для excel.md26
+                catch { return null; } // ячейка без правила — нормальный случай
 
                 // IgnoreBlank and InCellDropdown are read through TryBool so a failed read does
                 // not abort the method.
@@ -44,7 +44,7 @@ namespace MileLix.Launcher.ExcelBridge
                     InCellDropdown = TryBool(() => (bool)validationObj.GetType().InvokeMember("InCellDropdown", System.Reflection.BindingFlags.GetProperty, null, validationObj, null))
                 };
 
-                // excel.md17: имена из enum XlDVType
+                // имена из enum XlDVType
                 switch (type)
                 {
                     case 0: info.Type = "InputOnly"; break;
@@ -60,7 +60,7 @@ namespace MileLix.Launcher.ExcelBridge
                     default: info.Type = type.ToString(CultureInfo.InvariantCulture); break;
                 }
 
-                // excel.md32: оператор не читается для InputOnly/List/Custom
+                // оператор не читается для InputOnly/List/Custom
                 if (type != 0 && type != 3 && type != 7)
                 {
                     // Operator is read only for kinds that have one; a failed read leaves op null,
@@ -110,8 +110,8 @@ namespace MileLix.Launcher.ExcelBridge
                 // GetRange, is released on every exit path, including the early returns.
                 ComCleanup.Release(validationObj);
                 ComCleanup.Release(targetRange);
-                ComCleanup.Release(workbook);
                 ComCleanup.Release(ws);
+                ComCleanup.Release(workbook);
             }
         }
     }

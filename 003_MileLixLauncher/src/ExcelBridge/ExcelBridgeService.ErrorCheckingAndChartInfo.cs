@@ -32,8 +32,7 @@ namespace MileLix.Launcher.ExcelBridge
             string option = ErrorCheckingRuleValidator.MapRuleName(ruleName);
             if (option == null)
                 return false;
-            bool? result = GetErrorCheckingOption(option);
-            return result == true;
+            return GetErrorCheckingOption(option) == true;
         }
 
         /// <summary>

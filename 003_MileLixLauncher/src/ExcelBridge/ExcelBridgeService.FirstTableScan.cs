@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 
 using MileLix.Contracts.Interfaces;
-#pragma warning disable 1591 // These members are from MileLix.Contracts.Interfaces (IExcelBridge), documented there
+#pragma warning disable 1591 // The members in this file are private helpers, not IExcelBridge members
 
 namespace MileLix.Launcher.ExcelBridge
 {
@@ -121,19 +121,19 @@ namespace MileLix.Launcher.ExcelBridge
                 {
                     // Each column object is released in its own finally, so it is not leaked when
                     // reading its name throws partway through the loop.
-                    object hcell = null;
+                    object listColumn = null;
                     try
                     {
-                    hcell = listColumns.GetType().InvokeMember(
+                    listColumn = listColumns.GetType().InvokeMember(
                         "Item", BindingFlags.GetProperty | BindingFlags.Default, null,
                         listColumns, new object[] { c }
                     );
                     // An unreadable column name becomes "" so that Headers keeps one entry per
                     // table column and its positions stay aligned with the columns.
                     region.Headers.Add(TryString(() =>
-                        (string) hcell.GetType().InvokeMember(
+                        (string) listColumn.GetType().InvokeMember(
                             "Name", BindingFlags.GetProperty | BindingFlags.Default,
-                            null, hcell,
+                            null, listColumn,
                             null
                         )
                     ) ??
@@ -141,7 +141,7 @@ namespace MileLix.Launcher.ExcelBridge
                     }
                     finally
                     {
-                        ComCleanup.Release(hcell);
+                        ComCleanup.Release(listColumn);
                     }
                 }
 

@@ -180,12 +180,12 @@ namespace MileLix.Launcher.ExcelBridge
                         info.IconSetType = MapIconSet(TryInt(() => (int)((dynamic)iconSet).ID));
                     }
                     iconCriteria = dynFc.IconCriteria;
-                    int icriteria = (int)((dynamic)iconCriteria).Count;
+                    int criteriaCount = (int)((dynamic)iconCriteria).Count;
                     List<MileLix.Contracts.DTOs.IconCriterionInfo> iconList = new List<MileLix.Contracts.DTOs.IconCriterionInfo>();
                     // Criteria are read from index 2 up to Count inclusive, so a three-icon rule
                     // yields entries for indexes 2 and 3 and a one-criterion rule yields an empty
                     // list.
-                    for (int index = 2; index <= icriteria; index++)
+                    for (int index = 2; index <= criteriaCount; index++)
                     {
                         object criterion = null;
                         // This try has no catch, so a failing criterion aborts the loop and goes

@@ -24,10 +24,10 @@ namespace MileLix.Launcher.ExcelBridge
 
         public object[,] GetRangeFormulas(string worksheet, string range)
         {
-            dynamic rangeObj = null, currentSheetObj = null, activeSheetObj = null;
+            dynamic rangeObj = null, workbookObj = null, sheetObj = null;
             try
             {
-                rangeObj = GetRange(worksheet, range, out activeSheetObj, out currentSheetObj);
+                rangeObj = GetRange(worksheet, range, out sheetObj, out workbookObj);
                 if (rangeObj == null)
                     return null;
 
@@ -63,11 +63,11 @@ namespace MileLix.Launcher.ExcelBridge
             }
             finally
             {
-                // The sheets fetched by GetRange are released as well as the range, because
-                // unreleased COM references can keep Excel objects alive.
+                // The sheet and workbook fetched by GetRange are released as well as the range,
+                // because unreleased COM references can keep Excel objects alive.
                 ComCleanup.Release(rangeObj);
-                ComCleanup.Release(activeSheetObj);
-                ComCleanup.Release(currentSheetObj);
+                ComCleanup.Release(sheetObj);
+                ComCleanup.Release(workbookObj);
             }
         }
 

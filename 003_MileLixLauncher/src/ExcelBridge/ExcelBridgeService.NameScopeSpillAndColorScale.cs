@@ -8,7 +8,7 @@ namespace MileLix.Launcher.ExcelBridge
 {
     public partial class ExcelBridgeService : IExcelBridge
     {
-        // InteropTypes: named range workbook-level ли е или local (minimum Named range support).
+        // named range workbook-level ли е или local (minimum Named range support).
         public string GetNamedRangeScope(string name)
         {
             object wb = null;
@@ -24,7 +24,7 @@ namespace MileLix.Launcher.ExcelBridge
                     System.Reflection.BindingFlags.GetProperty, null, wb, null);
                 int count = (int)namesColl.GetType().InvokeMember("Count",
                     System.Reflection.BindingFlags.GetProperty, null, namesColl, null);
-                string workbookLevel = null;
+                string firstSheetScope = null;
                 for (int i = 1; i <= count; i++)
                 {
                     object nm = null;
@@ -50,13 +50,13 @@ namespace MileLix.Launcher.ExcelBridge
                             rawSheet = rawSheet.Substring(1, rawSheet.Length - 2).Replace("''", "'");
                         // Only the first sheet-level match is kept; it is returned only if no
                         // workbook-level name with the same bare name turns up later in the loop.
-                        if (workbookLevel == null) workbookLevel = rawSheet;
+                        if (firstSheetScope == null) firstSheetScope = rawSheet;
                     }
                     finally { ComCleanup.Release(nm); }
                 }
                 // Null here means no match; otherwise this is the sheet that scopes the first
                 // local match.
-                return workbookLevel;
+                return firstSheetScope;
             }
             catch (Exception) { return null; } // съдържайте total interop risk -> ambiguity fallback
             finally
@@ -68,25 +68,24 @@ namespace MileLix.Launcher.ExcelBridge
             }
         }
 
-        // MinimumReadCoverage: dynamic array scope — SpillRange actual call chain.
+        // dynamic array scope — SpillRange actual call chain.
         // За single-cell (non-spilled) формулa throws -> null (въз failure -> unknown).
         public string GetSpillRange(string worksheet, string cellRef)
         {
-            object ws = null, rng = null, cell = null, spilled = null;
+            object ws = null, rng = null, wb = null, spilled = null;
             try
             {
-                rng = GetRange(worksheet, cellRef, out ws, out cell);
+                rng = GetRange(worksheet, cellRef, out ws, out wb);
                 if (rng == null) return null;
                 // Reading this property can throw for a cell that does not spill, and the catch
                 // below turns that into null.
                 spilled = rng.GetType().InvokeMember("SpillingToRange",
                     System.Reflection.BindingFlags.GetProperty, null, rng, null);
                 if (spilled == null) return null;
-                string addr = (string)PlainAddress(spilled);
-                return addr;
+                return PlainAddress(spilled);
             }
             catch (Exception) { return null; }
-            finally { ComCleanup.Release(spilled); ComCleanup.Release(rng); ComCleanup.Release(ws); ComCleanup.Release(cell); }
+            finally { ComCleanup.Release(spilled); ComCleanup.Release(rng); ComCleanup.Release(ws); ComCleanup.Release(wb); }
         }
 
         private static string MapConditionOperator(int operatorValue)
@@ -113,13 +112,13 @@ namespace MileLix.Launcher.ExcelBridge
             var list = new List<string>();
             for (int i = 1; i <= count; i++)
             {
-                object cu = null, fmt = null;
+                object criterion = null, fmt = null;
                 try
                 {
-                    cu = criteria.GetType().InvokeMember("Item",
+                    criterion = criteria.GetType().InvokeMember("Item",
                         System.Reflection.BindingFlags.GetProperty, null, criteria, new object[] { i });
-                    fmt = cu.GetType().InvokeMember("FormatColor",
-                        System.Reflection.BindingFlags.GetProperty, null, cu, null);
+                    fmt = criterion.GetType().InvokeMember("FormatColor",
+                        System.Reflection.BindingFlags.GetProperty, null, criterion, null);
                     object colObj = fmt.GetType().InvokeMember("Color",
                         System.Reflection.BindingFlags.GetProperty, null, fmt, null);
                     // A missing color discards the whole list rather than returning a partial one,
@@ -130,7 +129,7 @@ namespace MileLix.Launcher.ExcelBridge
                     list.Add(ColorToHex((int)(Convert.ToInt64(colObj) & 0xFFFFFF)));
                 }
                 catch (Exception) { return null; } // total interop risk -> unreadable format move
-                finally { ComCleanup.Release(fmt); ComCleanup.Release(cu); }
+                finally { ComCleanup.Release(fmt); ComCleanup.Release(criterion); }
             }
             return list;
         }

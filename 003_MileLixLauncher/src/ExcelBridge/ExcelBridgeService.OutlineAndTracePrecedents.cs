@@ -105,7 +105,7 @@ namespace MileLix.Launcher.ExcelBridge
         {
             allHidden = true;
             // These are the grid limits used for the bounds check: 1048576 rows and 16384 columns.
-            int max = rows ? 1048576 : 16384;
+            int max = rows ? MileLix.ExamEngine.Ooxml.A1Range.MaxRow : MileLix.ExamEngine.Ooxml.A1Range.MaxColumn;
             dynamic lines = null;
             try
             {

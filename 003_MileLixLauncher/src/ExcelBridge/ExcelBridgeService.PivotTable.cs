@@ -51,18 +51,18 @@ namespace MileLix.Launcher.ExcelBridge
 
                 // Data fields are read in their own try so that a failure here leaves the row,
                 // column and filter results intact instead of discarding the whole result.
-                dynamic pivotFields = null;
+                dynamic dataFields = null;
                 try
                 {
-                    pivotFields = pt.DataFields;
-                    ReadPivotDataFields(pivotFields, result.ValueFields, result.FieldSettings, result.DataFields);
+                    dataFields = pt.DataFields;
+                    ReadPivotDataFields(dataFields, result.ValueFields, result.FieldSettings, result.DataFields);
                 }
                 catch
                 {
                 }
                 finally
                 {
-                    ComCleanup.Release(pivotFields);
+                    ComCleanup.Release(dataFields);
                 }
 
                 // A failure reading calculated fields keeps the entries added before it and still

@@ -45,13 +45,13 @@ namespace MileLix.Launcher.ExcelBridge
 
         public object[,] GetRangeValues(string worksheet, string range)
         {
-            object app = null;
+            object sheetObj = null;
             object rangeObj = null;
-            object usedRangeObj = null;
+            object workbookObj = null;
 
             try
             {
-                dynamic r = GetRange(worksheet, range, out app, out usedRangeObj);
+                dynamic r = GetRange(worksheet, range, out sheetObj, out workbookObj);
                 rangeObj = r;
                 // A missing range yields an empty 0x0 grid rather than null, matching the failure
                 // path.
@@ -78,8 +78,8 @@ namespace MileLix.Launcher.ExcelBridge
                 // Every COM reference taken here is released even when an exception escapes or an
                 // early return runs.
                 ComCleanup.Release(rangeObj);
-                ComCleanup.Release(app);
-                ComCleanup.Release(usedRangeObj);
+                ComCleanup.Release(sheetObj);
+                ComCleanup.Release(workbookObj);
             }
         }
 
@@ -112,17 +112,17 @@ namespace MileLix.Launcher.ExcelBridge
         /// <returns>String array ordered by Sheets(i) starting at 1.</returns>
         public string[] GetWorksheetNames()
         {
-            object app = null;
+            object workbookObj = null;
             object sheets = null;
 
             try
             {
-                dynamic activeApp = App.ActiveWorkbook;
-                app = activeApp;
+                dynamic workbook = App.ActiveWorkbook;
+                workbookObj = workbook;
                 
-                if (activeApp == null) return new string[0];
+                if (workbook == null) return new string[0];
                 
-                dynamic sheetCollection = activeApp.Sheets;
+                dynamic sheetCollection = workbook.Sheets;
                 sheets = sheetCollection;
                 
                 var names = new List<string>();
@@ -157,7 +157,7 @@ namespace MileLix.Launcher.ExcelBridge
             finally
             {
                 ComCleanup.Release(sheets);
-                ComCleanup.Release(app);
+                ComCleanup.Release(workbookObj);
             }
         }
 
@@ -166,20 +166,20 @@ namespace MileLix.Launcher.ExcelBridge
         /// </summary>
         public int GetWorksheetPosition(string worksheetName)
         {
-            object app = null;
+            object workbookObj = null;
             object sheet = null;
 
             try
             {
-                dynamic activeApp = App.ActiveWorkbook;
-                app = activeApp;
+                dynamic workbook = App.ActiveWorkbook;
+                workbookObj = workbook;
                 
-                dynamic sheets = GetSheet(activeApp, worksheetName);
-                sheet = sheets;
+                dynamic ws = GetSheet(workbook, worksheetName);
+                sheet = ws;
                 
                 // Any failure, including a name that cannot be resolved, lands in the catch and
                 // returns -1.
-                return sheets.Index;
+                return ws.Index;
             }
             catch (Exception)
             {
@@ -188,7 +188,7 @@ namespace MileLix.Launcher.ExcelBridge
             finally
             {
                 ComCleanup.Release(sheet);
-                ComCleanup.Release(app);
+                ComCleanup.Release(workbookObj);
             }
         }
     }

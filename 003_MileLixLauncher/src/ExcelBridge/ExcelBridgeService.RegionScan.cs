@@ -50,19 +50,19 @@ namespace MileLix.Launcher.ExcelBridge
                 // Only the first 15 rows, or fewer if the sheet is shorter, can be taken as the
                 // header.
                 int scanRows = Math.Min(15, values.GetLength(0));
-                int cols2 = values.GetLength(1);
+                int width = values.GetLength(1);
                 int best = 0;
                 for (int r = 0; r < scanRows; r++)
-                    best = Math.Max(best, CountNonEmpty(values, r, cols2));
+                    best = Math.Max(best, CountNonEmpty(values, r, width));
 
                 // "Half the populated cells" only says *some* header-like row, so a title on the
                 // sheet's very first row would qualify. Require a candidate to carry at least two
                 // populated columns (one for a single column source) and only text cells.
-                int need = Math.Max(cols2 == 1 ? 1 : 2, (int)Math.Ceiling(best * 0.5));
+                int need = Math.Max(width == 1 ? 1 : 2, (int)Math.Ceiling(best * 0.5));
                 int headerIdx = -1;
                 for (int r = 0; r < scanRows; r++)
                 {
-                    if (CountNonEmpty(values, r, cols2) >= need && AllNonEmptyAreText(values, r, cols2))
+                    if (CountNonEmpty(values, r, width) >= need && AllNonEmptyAreText(values, r, width))
                     {
                         headerIdx = r;
                         break;
@@ -80,7 +80,7 @@ namespace MileLix.Launcher.ExcelBridge
                 int first = -1, last = -1;
                 if (scan.HeaderDetected)
                 {
-                    for (int c = 0; c < cols2; c++)
+                    for (int c = 0; c < width; c++)
                     {
                         if (!IsBlank(values[headerIdx, c]))
                         {
@@ -90,7 +90,7 @@ namespace MileLix.Launcher.ExcelBridge
                     }
                 }
                 // A header row that holds no values falls back to the full used width.
-                if (first < 0) { first = 0; last = cols2 - 1; }
+                if (first < 0) { first = 0; last = width - 1; }
 
                 scan.FirstColumn = firstCol + first;
                 scan.LastColumn = firstCol + last;

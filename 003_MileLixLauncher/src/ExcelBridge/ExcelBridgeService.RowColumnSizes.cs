@@ -19,7 +19,7 @@ namespace MileLix.Launcher.ExcelBridge
         public RowColumnSizesInfo GetRowColumnSizes(string worksheet, string range, bool columns, bool rows)
         {
             var results = new RowColumnSizesInfo();
-            dynamic resultSheet = null, resultWorkbook = null, resultRange = null, cols = null, row1 = null;
+            dynamic resultSheet = null, resultWorkbook = null, resultRange = null, cols = null, rowsObj = null;
             try
             {
                 resultRange = GetRange(worksheet, range, out resultSheet, out resultWorkbook);
@@ -55,17 +55,17 @@ namespace MileLix.Launcher.ExcelBridge
                 if (rows)
                 {
                     int firstIndex = (int)resultRange.Row;
-                    row1 = resultRange.Rows;
+                    rowsObj = resultRange.Rows;
                     // Rows are capped at 1000; a full-column range would otherwise walk over a
                     // million rows through COM.
-                    int n = Math.Min((int)row1.Count, 1000);
+                    int n = Math.Min((int)rowsObj.Count, 1000);
                     for (int i = 1; i <= n; i++)
                     {
                         dynamic row = null;
                         var dim = new DimensionSizeInfo { Index = firstIndex + i - 1, Label = (firstIndex + i - 1).ToString(CultureInfo.InvariantCulture) };
                         try
                         {
-                            row = row1[i];
+                            row = rowsObj[i];
                             dim.Size = TryDouble(() => Convert.ToDouble(row.RowHeight));
                             dim.Hidden = TryBool(() => Convert.ToBoolean(row.Hidden));
                         }
@@ -81,7 +81,7 @@ namespace MileLix.Launcher.ExcelBridge
             {
                 // Released in reverse order of acquisition, collections before the range, sheet
                 // and workbook they came from.
-                ComCleanup.Release(row1);
+                ComCleanup.Release(rowsObj);
                 ComCleanup.Release(cols);
                 ComCleanup.Release(resultRange);
                 ComCleanup.Release(resultSheet);

@@ -42,8 +42,8 @@ namespace MileLix.Launcher.ExcelBridge
                 {
                     // Values may be a 2-D array for several cells or a single value for one cell;
                     // a read failure leaves values null without failing the whole call.
-                    object resultRange = scenario.Values;
-                    if (resultRange is System.Array arr)
+                    object rawValues = scenario.Values;
+                    if (rawValues is System.Array arr)
                     {
                         var list = new List<string>();
                         foreach (var item in arr)
@@ -54,9 +54,9 @@ namespace MileLix.Launcher.ExcelBridge
                         }
                         values = list.ToArray();
                     }
-                    else if (resultRange != null)
+                    else if (rawValues != null)
                     {
-                        values = new[] { Convert.ToString(resultRange, CultureInfo.InvariantCulture) };
+                        values = new[] { Convert.ToString(rawValues, CultureInfo.InvariantCulture) };
                     }
                 }
                 catch { /* 結果読み取り失敗は無視 */ }

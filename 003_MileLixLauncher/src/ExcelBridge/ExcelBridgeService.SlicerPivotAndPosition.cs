@@ -4,9 +4,7 @@ using Excel = Microsoft.Office.Interop.Excel;
 namespace MileLix.Launcher.ExcelBridge
 {
     /// <summary>
-    /// Implements IExcelBridge via Excel COM Interop.
-    /// Reads the active workbook content for the AI assistant prompt
-    /// and generates Json steps customized to the candidate's Excel file.
+    /// Holds the slicer and PivotTable read helpers of the Excel bridge.
     /// </summary>
     public partial class ExcelBridgeService : IExcelBridge
     {

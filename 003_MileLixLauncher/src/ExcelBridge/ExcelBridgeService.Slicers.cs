@@ -36,15 +36,15 @@ namespace MileLix.Launcher.ExcelBridge
                         var isTimeline = TryInt(() => (int)slicerCache.SlicerCacheType) == 2;
                         string pivotLink = ReadFirstPivotName(slicerCache);
                         slicers = slicerCache.Slicers;
-                        int scCount = slicers.Count;
+                        int slicerCount = slicers.Count;
                         // A single cache can drive several slicers, and each one becomes its own
                         // entry sharing the cache's name, source field and pivot link.
-                        for (int si2 = 1; si2 <= scCount; si2++)
+                        for (int j = 1; j <= slicerCount; j++)
                         {
                             dynamic slicer = null;
                             try
                             {
-                                slicer = slicers[si2];
+                                slicer = slicers[j];
                                 var caption = TryString(() => (string)slicer.Caption);
                                 string ws;
                                 string position = ReadSlicerPosition(slicer, out ws);

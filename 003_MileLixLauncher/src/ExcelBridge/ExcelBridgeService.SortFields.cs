@@ -10,9 +10,7 @@ using System.Windows.Forms;
 namespace MileLix.Launcher.ExcelBridge
 {
     /// <summary>
-    /// Excel dosyasından soru import eder.
-    /// Ön koşullar:
-    /// - Microsoft Excel desktop kurulu
+    /// Reads sort levels and resolves their column headers.
     /// </summary>
     public partial class ExcelBridgeService : IExcelBridge
     {

@@ -98,8 +98,8 @@ namespace MileLix.Launcher.ExcelBridge
                         continue;
                     if (!string.Equals(n.Substring(bang + 1), name.Trim(), StringComparison.OrdinalIgnoreCase))
                         continue;
-                    object refersRtoVal = nm.RefersTo;
-                    return refersRtoVal == null ? null : refersRtoVal.ToString();
+                    object refersTo = nm.RefersTo;
+                    return refersTo == null ? null : refersTo.ToString();
                 }
                 finally
                 {

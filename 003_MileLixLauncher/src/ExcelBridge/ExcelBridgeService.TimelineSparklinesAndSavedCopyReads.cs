@@ -79,21 +79,21 @@ namespace MileLix.Launcher.ExcelBridge
 
                         // ─── Nombre visual de la timeline ──────────────────────
                         string name       = null;
-                        dynamic tls2      = null;
-                        dynamic tl2       = null;
+                        dynamic slicers   = null;
+                        dynamic firstSlicer = null;
                         try
                         {
-                            tls2 = cache.Slicers;
-                            if ((int)tls2.Count > 0)
+                            slicers = cache.Slicers;
+                            if ((int)slicers.Count > 0)
                             {
                                 // Only the first timeline of the cache is read, and only when the
                                 // count is above zero.
-                                tl2  = tls2[1];
-                                name = (string)tl2.Caption;  // Timeline usa .Caption
+                                firstSlicer = slicers[1];
+                                name = (string)firstSlicer.Caption;  // Timeline usa .Caption
                             }
                         }
                         catch { }
-                        finally { ComCleanup.Release(tl2); ComCleanup.Release(tls2); }
+                        finally { ComCleanup.Release(firstSlicer); ComCleanup.Release(slicers); }
 
                         // With no readable caption, the source field stands in as the name.
                         return new TimelineSlicerInfo
@@ -151,12 +151,12 @@ namespace MileLix.Launcher.ExcelBridge
         /// <summary>
         /// Reads the XML of a saved copy of the workbook rather than the live one. Null means the
         /// copy could not be made or the reader threw, so callers cannot tell failure from absence.
-        /// The what label and modeError are not used here.
+        /// The what label and copyError are not used here.
         /// </summary>
         private T ReadFromSavedCopy<T>(string what, Func<string, T> read) where T : class
         {
-            string modeError;
-            string tmpPath = SaveTemporaryCopy(out modeError);
+            string copyError;
+            string tmpPath = SaveTemporaryCopy(out copyError);
             // Returns before the try, so no release is attempted when no copy exists.
             if (tmpPath == null) return null;
             try { return read(tmpPath); }

@@ -12,7 +12,7 @@ namespace MileLix.Launcher.ExcelBridge
         {
             dynamic sheet = null;
             dynamic rng = null;
-            dynamic cell = null;
+            dynamic workbook = null;
             dynamic originalSheet = null;
             dynamic originalSelection = null;
             dynamic target = null;
@@ -20,7 +20,7 @@ namespace MileLix.Launcher.ExcelBridge
             string originalAddress = null;
             try
             {
-                rng = GetRange(worksheet, cellRef, out sheet, out cell);
+                rng = GetRange(worksheet, cellRef, out sheet, out workbook);
                 // A sheet or cell that cannot be resolved counts as having no arrow.
                 if (rng == null)
                 {
@@ -84,7 +84,7 @@ namespace MileLix.Launcher.ExcelBridge
                 ComCleanup.Release(originalSheet);
                 ComCleanup.Release(rng);
                 ComCleanup.Release(sheet);
-                ComCleanup.Release(cell);
+                ComCleanup.Release(workbook);
             }
         }
     }

@@ -16,7 +16,7 @@ namespace MileLix.Launcher.ExcelBridge
         public bool HasWatch(string worksheet, string cellRef)
         {
             object watches = null, wb = null, ws = null;
-            bool watchError = false;
+            bool sheetActivated = false;
             try
             {
                 wb = ((dynamic)App).ActiveWorkbook;
@@ -35,8 +35,8 @@ namespace MileLix.Launcher.ExcelBridge
                 string target = (cellRef ?? string.Empty).Replace("$", string.Empty).Trim().ToUpperInvariant();
 
                 // Remembers the sheet that is active now so it can be reactivated in the finally
-                // block if reading a watch reported an error. If it cannot be read, nothing is
-                // restored.
+                // block if the target sheet had to be activated to read a watch. If it cannot be
+                // read, nothing is restored.
                 try
                 {
                     ws = ((dynamic)App).ActiveSheet;
@@ -69,7 +69,7 @@ namespace MileLix.Launcher.ExcelBridge
                         readable++;
                         // The source comes back either as text in sheet!address form or as a range
                         // object; each shape is resolved separately below.
-                        source = ReadWatchSource(watch, wb, worksheet, i, ref watchError);
+                        source = ReadWatchSource(watch, wb, worksheet, i, ref sheetActivated);
 
                         string sheet, address;
                         string book = null;
@@ -144,7 +144,7 @@ namespace MileLix.Launcher.ExcelBridge
             }
             finally
             {
-                if (watchError && ws != null)
+                if (sheetActivated && ws != null)
                 {
                     // Best effort only: a failed reactivation is ignored so cleanup still runs.
                     try { ((dynamic)ws).Activate(); } catch { }

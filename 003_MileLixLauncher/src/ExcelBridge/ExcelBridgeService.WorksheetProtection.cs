@@ -46,22 +46,22 @@ namespace MileLix.Launcher.ExcelBridge
                 // i - 1 in the 0-based result.
                 for (int i = 1; i <= count; i++)
                 {
-                    dynamic range = null;
+                    dynamic allowRange = null;
                     dynamic rng = null;
                     // The inner finally releases each item's range objects every pass, so a
                     // failure partway through a long list leaves no proxies held.
                     try
                     {
-                        range = allowRanges[i];
-                        rng = range.Range;
+                        allowRange = allowRanges[i];
+                        rng = allowRange.Range;
                         ranges[i - 1] = new AllowEditRangeInfo
                         {
-                            Title = (string)range.Title,
+                            Title = (string)allowRange.Title,
                             RangeAddress = (string)rng.Address,
                             HasPassword = null
                         };
                     }
-                    finally { ComCleanup.Release(rng); ComCleanup.Release(range); }
+                    finally { ComCleanup.Release(rng); ComCleanup.Release(allowRange); }
                 }
 
                 return ranges;
