@@ -237,7 +237,7 @@ namespace MileLix.Launcher.Messaging
                         _examCache.Remove(examId);
                         _builtExams.Remove(examId);
                         _excludedExams[examId] = ex.Message;
-                        RemoveBaselines(examId);
+                        RemoveExamEntries(examId);
                     }
                     System.Diagnostics.Trace.TraceError($"[ContentPack] Exam '{where}' (pack '{Path.GetFileName(packDir)}') excluded from discovery: {ex.Message}");
                 }
@@ -288,12 +288,12 @@ namespace MileLix.Launcher.Messaging
             JObject result;
             // The exam is loaded only when it has not been built yet. If it is built and this
             // project declares no baseline, the result stays null without a reload.
-            if (!_appSettingsBaselines.TryGetValue(BaselineKey(examId, projectId), out result) && !_builtExams.ContainsKey(examId))
+            if (!_appSettingsBaselines.TryGetValue(ProjectKey(examId, projectId), out result) && !_builtExams.ContainsKey(examId))
             {
                 // Load or validation failures become null here instead of propagating to the
                 // caller.
                 try { LoadExam(examId); } catch { return null; }
-                _appSettingsBaselines.TryGetValue(BaselineKey(examId, projectId), out result);
+                _appSettingsBaselines.TryGetValue(ProjectKey(examId, projectId), out result);
             }
             // A deep copy keeps callers from mutating the cached baseline that later sessions
             // reuse.
@@ -309,22 +309,22 @@ namespace MileLix.Launcher.Messaging
             if (string.IsNullOrEmpty(examId) || string.IsNullOrEmpty(projectId))
                 return new List<string>();
             List<string> result;
-            if (!_auxiliaryWorkbooks.TryGetValue(BaselineKey(examId, projectId), out result) && !_builtExams.ContainsKey(examId))
+            if (!_auxiliaryWorkbooks.TryGetValue(ProjectKey(examId, projectId), out result) && !_builtExams.ContainsKey(examId))
             {
                 try { LoadExam(examId); } catch { return new List<string>(); }
-                _auxiliaryWorkbooks.TryGetValue(BaselineKey(examId, projectId), out result);
+                _auxiliaryWorkbooks.TryGetValue(ProjectKey(examId, projectId), out result);
             }
             // A new list is returned so callers cannot alter the cached list.
             return result == null ? new List<string>() : new List<string>(result);
         }
 
-        private static string BaselineKey(string examId, string projectId)
+        private static string ProjectKey(string examId, string projectId)
         {
             // For example, exam "ex1" and project "p2" give the key "ex1|p2".
             return examId + "|" + projectId;
         }
 
-        private void RemoveBaselines(string examId)
+        private void RemoveExamEntries(string examId)
         {
             // The prefix includes the separator, so removing "ex1" leaves keys of "ex10"
             // untouched.
@@ -416,16 +416,16 @@ namespace MileLix.Launcher.Messaging
             };
 
             // The caches are filled only after every project has built, so a throw earlier in this
-            // method stores nothing. RemoveBaselines first drops entries for projects that no
+            // method stores nothing. RemoveExamEntries first drops entries for projects that no
             // longer declare them.
             _builtExams[examId] = built;
-            RemoveBaselines(examId);
+            RemoveExamEntries(examId);
             foreach (var kv in baselines)
-                _appSettingsBaselines[BaselineKey(examId, kv.Key)] = kv.Value;
+                _appSettingsBaselines[ProjectKey(examId, kv.Key)] = kv.Value;
             foreach (var kv in workbookLists)
-                _auxiliaryWorkbooks[BaselineKey(examId, kv.Key)] = kv.Value;
+                _auxiliaryWorkbooks[ProjectKey(examId, kv.Key)] = kv.Value;
             foreach (var kv in sourceLists)
-                _sourceFiles[BaselineKey(examId, kv.Key)] = kv.Value;
+                _sourceFiles[ProjectKey(examId, kv.Key)] = kv.Value;
             return built;
         }
 
@@ -441,10 +441,10 @@ namespace MileLix.Launcher.Messaging
             if (string.IsNullOrEmpty(examId) || string.IsNullOrEmpty(projectId))
                 return new List<string>();
             List<string> result;
-            if (!_sourceFiles.TryGetValue(BaselineKey(examId, projectId), out result) && !_builtExams.ContainsKey(examId))
+            if (!_sourceFiles.TryGetValue(ProjectKey(examId, projectId), out result) && !_builtExams.ContainsKey(examId))
             {
                 try { LoadExam(examId); } catch { return new List<string>(); }
-                _sourceFiles.TryGetValue(BaselineKey(examId, projectId), out result);
+                _sourceFiles.TryGetValue(ProjectKey(examId, projectId), out result);
             }
             return result == null ? new List<string>() : new List<string>(result);
         }
@@ -546,9 +546,9 @@ namespace MileLix.Launcher.Messaging
                     }
 
                     var validators = new List<object>();
-                    if (task["validators"] is JArray valArr2)
+                    if (task["validators"] is JArray validatorTokens)
                     {
-                        foreach (JToken v in valArr2)
+                        foreach (JToken v in validatorTokens)
                         {
                             string vType = v.Value<string>("type");
                             // One unknown validator type fails the whole exam, which excludes it

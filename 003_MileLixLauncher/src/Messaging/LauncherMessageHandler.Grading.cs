@@ -11,7 +11,7 @@ namespace MileLix.Launcher.Messaging
     public partial class LauncherMessageHandler
     {
         // =============================================================
-        // FUNCTION 0: GRADE TASK WITH EXCEL (via COM Bridge)
+        // GRADE TASK WITH EXCEL (via COM Bridge)
         // =============================================================
         internal (int status, int earned, string evidence, bool retryable) GradeTaskWithExcel(dynamic taskObj, IExcelBridge bridge, int projectIndex = -1, int taskIndex = -1)
         {
@@ -89,7 +89,7 @@ namespace MileLix.Launcher.Messaging
                     }
 
                     // Validate
-                    var vValidator = System.Diagnostics.Stopwatch.StartNew();
+                    var validatorTimer = System.Diagnostics.Stopwatch.StartNew();
                     TaskResult result;
                     try { result = validator.Validate(bridge, rule); }
                     finally
@@ -98,7 +98,7 @@ namespace MileLix.Launcher.Messaging
                         {
                             ValidatorId = rule.ValidatorId,
                             Type = type,
-                            Milliseconds = vValidator.Elapsed.TotalMilliseconds
+                            Milliseconds = validatorTimer.Elapsed.TotalMilliseconds
                         });
                     }
 

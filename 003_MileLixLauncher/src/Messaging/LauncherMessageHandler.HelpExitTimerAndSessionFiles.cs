@@ -90,7 +90,7 @@ namespace MileLix.Launcher.Messaging
             try
             {
                 // Bounded cap on Excel calls while abandoning; a busy Excel gets no retries at all.
-                using (OleMessageFilter.LimitRetry(_excelManager.IsRunning && _excelManager.CheckReady() == ExcelReadiness.Busy ? 0 : 15000))
+                using (OleMessageFilter.LimitRetry(_excelManager.IsRunning && _excelManager.CheckReady() == ExcelReadiness.Busy ? 0 : OleMessageFilter.DefaultMaxRetryMs))
                     AbandonExam("the student exited the exam");
                 _mainForm?.CloseSolutionWindow();
                 _mainForm?.RestoreFullScreen();
@@ -199,7 +199,7 @@ namespace MileLix.Launcher.Messaging
                     StopGradeTimer();
                     StopTimer();
 
-                    // Training/abandoned teardown: cooperate only with a not-busy Excel; never let the close hang on Excel.
+                    // No exam in progress (none loaded or already finished): cooperate only with a not-busy Excel; never let the close hang on Excel.
                     using (OleMessageFilter.LimitRetry(_excelManager.IsRunning && _excelManager.CheckReady() == ExcelReadiness.Busy ? 0 : 3000))
                     {
                         try { _environment.EndExam(_excelManager.ApplicationObject); } catch { }
@@ -362,7 +362,7 @@ namespace MileLix.Launcher.Messaging
 
                 var snapshot = new JObject
                 {
-                    ["version"] = 2,
+                    ["version"] = SessionFormatVersion,
                     ["sessionId"] = _sessionId,
                     ["examId"] = _examId,
                     ["examTitle"] = _examTitle,

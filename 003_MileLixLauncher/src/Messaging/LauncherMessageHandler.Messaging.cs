@@ -835,7 +835,7 @@ namespace MileLix.Launcher.Messaging
             {
                 // BeginInvoke can throw if the handle is destroyed between the check and the call;
                 // the action then runs inline instead of being lost.
-                try { form.BeginInvoke((Delegate)action); return; }
+                try { form.BeginInvoke(action); return; }
                 catch { /* fall through: run inline below */ }
             }
             action();
@@ -946,8 +946,8 @@ namespace MileLix.Launcher.Messaging
                 try
                 {
                     // Only one project workbook is open at a time, so the current one must be
-                    // saved and closed before another is reopened; the save flag is false here,
-                    // unlike in restart.
+                    // saved and closed before another is reopened; gradeOnLeave is false here (no
+                    // grading on leave), unlike in restart.
                     if (_currentProjectIndex >= 0 && _currentProjectIndex != pi && !LeaveCurrentProject(false))
                     {
                         failure = string.Format("Project {0} could not be saved and closed first", _currentProjectIndex + 1);

@@ -167,7 +167,7 @@ namespace MileLix.Launcher.Messaging
                 // restarts only in the still-busy branch.
                 _finishWaitTimer.Stop();
                 var state = _excelManager.CheckReady();
-                if (state != ExcelReadiness.Busy || waited.ElapsedMilliseconds >= 10000)
+                if (state != ExcelReadiness.Busy || waited.ElapsedMilliseconds >= FinishBusyWaitMs)
                 {
                     StopFinishWaitTimer();
                     // Re-checked because the exam may have ended or been reset during the wait;
@@ -211,7 +211,7 @@ namespace MileLix.Launcher.Messaging
 
                 // Grade the project open in Excel first, from its live workbook; for the others use an
                 // up-to-date cached grade and reopen only those without one.
-                using (OleMessageFilter.LimitRetry(excelBusy ? 0 : 15000))
+                using (OleMessageFilter.LimitRetry(excelBusy ? 0 : OleMessageFilter.DefaultMaxRetryMs))
                 {
                     // The current project is graded before the loop so its unsaved cell values are
                     // read while its workbook is still the one open; the loop then skips it
@@ -281,7 +281,7 @@ namespace MileLix.Launcher.Messaging
                 GradeLog($"[FinishExam] FATAL: {ex.Message}\n{ex.StackTrace}");
                 _sendToUi("error", new { message = "Failed to finish exam.", detail = ex.Message });
                 // Leave the exam recoverable: if it isn't finished, keep the tracker running.
-                if (ExamInProgress && (_sessionMode == 1 || RemainingSeconds() > 0))
+                if (ExamInProgress && (_sessionMode == (int)ExamMode.Training || RemainingSeconds() > 0))
                     StartTimer();
             }
             finally

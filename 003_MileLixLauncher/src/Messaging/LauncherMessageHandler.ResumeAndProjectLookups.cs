@@ -50,7 +50,7 @@ namespace MileLix.Launcher.Messaging
                 {
                     examId = _resumeSnapshot.Value<string>("examId"),
                     examTitle = _resumeSnapshot.Value<string>("examTitle") ?? _resumeSnapshot.Value<string>("examId"),
-                    mode = _resumeSnapshot.Value<int?>("mode") == 1 ? 1 : 0,
+                    mode = _resumeSnapshot.Value<int?>("mode") == (int)ExamMode.Training ? (int)ExamMode.Training : (int)ExamMode.Exam,
                     savedAt = _resumeSnapshot.Value<string>("savedAt"),
                     remainingSeconds = Math.Max(0, _resumeSnapshot.Value<int?>("remainingSeconds") ?? 0)
                 });
@@ -108,7 +108,7 @@ namespace MileLix.Launcher.Messaging
                 // resumable, and the folder is deleted rather than skipped, so it is never offered
                 // again.
                 if (snapshot == null
-                    || snapshot.Value<int?>("version").GetValueOrDefault() < 2
+                    || snapshot.Value<int?>("version").GetValueOrDefault() < SessionFormatVersion
                     || string.IsNullOrEmpty(snapshot.Value<string>("examId"))
                     || !TryParseUtc(snapshot.Value<string>("savedAt"), out saved))
                 {
@@ -251,7 +251,7 @@ namespace MileLix.Launcher.Messaging
             _resumeSnapshot = null;
         }
 
-        // Resumes the discovered saved session from its absolute wall deadline.
+        // Resumes the discovered saved session with its saved remaining time.
         private void HandleResumeSession(JObject payload)
         {
             if (_isStartingExam)
@@ -315,7 +315,7 @@ namespace MileLix.Launcher.Messaging
                     exam,
                     projects,
                     examId,
-                    snapshot.Value<int?>("mode") == 1 ? 1 : 0);
+                    snapshot.Value<int?>("mode") == (int)ExamMode.Training ? (int)ExamMode.Training : (int)ExamMode.Exam);
 
                 _startedAt = snapshot.Value<string>("startedAt") ?? DateTime.UtcNow.ToString("o");
                 // Clamped to 0.._timeLimitSeconds, and a missing value falls back to the full
@@ -372,7 +372,7 @@ namespace MileLix.Launcher.Messaging
                 // The deadline is rebuilt from now plus the remaining seconds, so wall time spent
                 // while the app was closed is not charged. Only mode 0 is timed; any other mode
                 // gets no deadline.
-                _deadlineUtc = _sessionMode == 0 ? (DateTime?)DateTime.UtcNow.AddSeconds(remaining) : null;
+                _deadlineUtc = _sessionMode == (int)ExamMode.Exam ? (DateTime?)DateTime.UtcNow.AddSeconds(remaining) : null;
                 _resumeCandidateDir = null;
                 _resumeSnapshot = null;
 

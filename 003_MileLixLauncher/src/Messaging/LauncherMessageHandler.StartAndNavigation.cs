@@ -61,22 +61,22 @@ namespace MileLix.Launcher.Messaging
                 // A startExam without a known exam id fails explicitly instead of
                 // guessing one.
                 string contentPackId = payload.Value<string>("contentPackId");
-                string examJsonPath = null;
-                // With an empty id the search is skipped, so examJsonPath stays null and the error
-                // below reports "No exam was selected."
+                string loadedExamId = null;
+                // The matching exam id, if any. With an empty id the search is skipped, so
+                // loadedExamId stays null and the error below reports "No exam was selected."
                 if (!string.IsNullOrEmpty(contentPackId))
                 {
                     foreach (var exam in exams)
                     {
                         if (string.Equals((string)((dynamic)exam).examId, contentPackId, StringComparison.OrdinalIgnoreCase))
                         {
-                            examJsonPath = (string)((dynamic)exam).examId;
+                            loadedExamId = (string)((dynamic)exam).examId;
                             break;
                         }
                     }
                 }
 
-                if (examJsonPath == null)
+                if (loadedExamId == null)
                 {
                     GradeLog("[StartExam] Unknown exam id '" + contentPackId + "' — not starting");
                     _sendToUi("error", new
@@ -89,8 +89,8 @@ namespace MileLix.Launcher.Messaging
                     return;
                 }
 
-                object exam2 = _contentReader.LoadExam(examJsonPath);
-                object[] projects = ((dynamic)exam2).projects as object[];
+                object loadedExam = _contentReader.LoadExam(loadedExamId);
+                object[] projects = ((dynamic)loadedExam).projects as object[];
 
                 // A null result means the loaded exam's projects were missing or not an object
                 // array. That is treated the same as an empty exam.
@@ -99,7 +99,7 @@ namespace MileLix.Launcher.Messaging
                     _sendToUi("error", new
                     {
                         message = "Exam has no projects.",
-                        details = string.Format("Exam '{0}' loaded but contains no projects. The content pack may be incomplete.", examJsonPath)
+                        details = string.Format("Exam '{0}' loaded but contains no projects. The content pack may be incomplete.", loadedExamId)
                     });
                     return;
                 }
@@ -107,18 +107,18 @@ namespace MileLix.Launcher.Messaging
                 // Covers discovery and loading only; nothing has been torn down or created yet.
                 loadMs = startTimer.Elapsed.TotalMilliseconds;
 
-                // Finish any exam still in progress before replacing its session.
+                // Abandon (without scoring) any exam still in progress before replacing its session.
                 if (ExamInProgress) AbandonExam("a new exam was started");
                 // A Resume opportunity still on disk must not auto-resume a session that
                 // was just replaced by a brand new exam.
                 DiscardResumeCandidate("a new exam was started");
 
-                // Close and release any working copies left behind by a previous exam or
-                // an abandoned resume before loading the new one.
+                // Clear every per-exam field and release any session lock still held before
+                // loading the new one.
                 ResetExamState();
-                // Mode 1 is Training and 0 is Testing. Later code tests _sessionMode == 0 for the
+                // Mode 1 is Training and 0 is Testing. Later code tests ExamMode.Exam for the
                 // timed mode.
-                LoadExamState(exam2, projects, examJsonPath, isTraining ? 1 : 0);
+                LoadExamState(loadedExam, projects, loadedExamId, isTraining ? (int)ExamMode.Training : (int)ExamMode.Exam);
                 _startedAt = DateTime.UtcNow.ToString("o");
                 sessionMutated = true;
 
@@ -181,17 +181,17 @@ namespace MileLix.Launcher.Messaging
                 _excelManager.RestoreExcel();
 
                 // The clock starts only now, once Excel and the first workbook are ready.
-                _deadlineUtc = _sessionMode == 0 ? DateTime.UtcNow.AddSeconds(_timeLimitSeconds) : (DateTime?)null;
+                _deadlineUtc = _sessionMode == (int)ExamMode.Exam ? DateTime.UtcNow.AddSeconds(_timeLimitSeconds) : (DateTime?)null;
 
                 // Sent before the session is persisted and the timer starts. remainingSeconds
                 // therefore reflects the deadline set just above.
-                _sendToUi("examLoaded", new { exam = _exam, session = (object)BuildUiSession() });
+                _sendToUi("examLoaded", new { exam = _exam, session = BuildUiSession() });
                 PersistSession();
                 StartTimer();
 
-                GradeLog("[StartExam] Started exam '" + _examId + "' (" + (_sessionMode == 0 ? "Testing" : "Training") + ") in " + _sessionDir);
+                GradeLog("[StartExam] Started exam '" + _examId + "' (" + (_sessionMode == (int)ExamMode.Exam ? "Testing" : "Training") + ") in " + _sessionDir);
                 PerfLog.Write("exam.start", startTimer.Elapsed.TotalMilliseconds,
-                    "exam=" + PerfLog.Value(_examId) + " mode=" + (_sessionMode == 0 ? "Testing" : "Training") +
+                    "exam=" + PerfLog.Value(_examId) + " mode=" + (_sessionMode == (int)ExamMode.Exam ? "Testing" : "Training") +
                     " load=" + PerfLog.Ms(loadMs) + " excel=" + PerfLog.Ms(excelMs) + " open=" + PerfLog.Ms(openMs));
             }
             catch (Exception ex)
@@ -237,16 +237,15 @@ namespace MileLix.Launcher.Messaging
         /// </summary>
         private void LoadExamState(dynamic exam, dynamic[] projects, string examId, int mode)
         {
-            dynamic loaded = exam;
             _exam = exam;
             _projects = projects;
             _examId = examId;
             _sessionMode = mode;   // must be set before BuildUiSession()
 
             // The exam's configured display title (falls back to its id).
-            try { _examTitle = (string)loaded.title; } catch { _examTitle = examId; }
+            try { _examTitle = (string)exam.title; } catch { _examTitle = examId; }
             // The exam's configured time limit (3000 seconds when missing or invalid).
-            try { _timeLimitSeconds = (int)loaded.timeLimitSeconds; } catch { _timeLimitSeconds = 3000; }
+            try { _timeLimitSeconds = (int)exam.timeLimitSeconds; } catch { _timeLimitSeconds = 3000; }
             // The catch above covers a missing or non-integer value. This line covers zero or
             // negative ones, e.g. 0 or -60 both become 3000.
             if (_timeLimitSeconds <= 0) _timeLimitSeconds = 3000;
@@ -534,7 +533,7 @@ namespace MileLix.Launcher.Messaging
         }
 
         /// <summary>
-        /// Saves, grades (training mode) and closes the currently open project. Returns true only
+        /// Saves, grades (when gradeOnLeave) and closes the currently open project. Returns true only
         /// when that succeeded — so Next, Back and Exit never switch away after a failed save.
         /// </summary>
         private bool LeaveCurrentProject(bool gradeOnLeave)
@@ -723,7 +722,7 @@ namespace MileLix.Launcher.Messaging
             // keeps its previous value.
             _currentProjectIndex = projectIndex;
             _uiProjectIndex = projectIndex;
-            // A running counter across the session, e.g. the third open of any project records 3.
+            // A running counter across the session, shared by opens and grades.
             // ResetExamState resets it to 0.
             _openSeq[projectIndex] = ++_seq;
             _openedProjects.Add(projectIndex);

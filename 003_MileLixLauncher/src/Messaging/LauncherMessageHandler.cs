@@ -22,8 +22,8 @@ namespace MileLix.Launcher.Messaging
         private readonly MainForm _mainForm;
         private readonly ContentPackReader _contentReader;
 
-        private dynamic _exam;          // content pack ExamConfig (dynamic)
-        private dynamic[] _projects;    // ProjectConfig[] from exam JSON (dynamic)
+        private dynamic _exam;          // exam object tree from ContentPackReader.LoadExam (dynamic)
+        private dynamic[] _projects;    // its project objects, from the exam tree's projects array (dynamic)
         private string _examId;
         private string _examTitle;
         private int _timeLimitSeconds;
@@ -63,8 +63,8 @@ namespace MileLix.Launcher.Messaging
         /// </summary>
         private const int PersistEveryTicks = 15;
         /// <summary>
-        /// Upper bound in milliseconds that finishing waits for in-flight grading before
-        /// proceeding.
+        /// Upper bound in milliseconds that RequestFinish waits for a busy Excel to become ready
+        /// before scoring anyway.
         /// </summary>
         private const int FinishBusyWaitMs = 10000;
 
