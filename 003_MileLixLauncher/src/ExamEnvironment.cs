@@ -1003,7 +1003,7 @@ namespace MileLix.Launcher
             {
                 string securityKey = string.Format(SecurityKeyFormat, version);
                 TrySetDword(securityKey, "AccessVBOM", 1);
-                TrySetDword(securityKey, "VBAWarnings", 2);
+                TrySetDword(securityKey, "VBAWarnings", BaselineVbaWarnings);
                 TrySetDword(string.Format(OptionsKeyFormat, version), "DisableBootToOfficeStart", 1);
             }
             Log("[Env] Applied registry baseline: AccessVBOM=1, VBAWarnings=2, DisableBootToOfficeStart=1");
@@ -1140,24 +1140,24 @@ namespace MileLix.Launcher
                     if (!Enum.TryParse(record.Value<string>("kind"), out kind))
                         kind = RegistryValueKind.DWord;
 
-                    JToken token2 = record["value"];
+                    JToken valueToken = record["value"];
                     object value;
                     switch (kind)
                     {
                         case RegistryValueKind.DWord:
-                            value = token2.Value<int>();
+                            value = valueToken.Value<int>();
                             break;
                         case RegistryValueKind.QWord:
-                            value = token2.Value<long>();
+                            value = valueToken.Value<long>();
                             break;
                         case RegistryValueKind.MultiString:
-                            value = token2.ToObject<string[]>();
+                            value = valueToken.ToObject<string[]>();
                             break;
                         case RegistryValueKind.Binary:
-                            value = Convert.FromBase64String(token2.Value<string>());
+                            value = Convert.FromBase64String(valueToken.Value<string>());
                             break;
                         default:
-                            value = token2.Value<string>();
+                            value = valueToken.Value<string>();
                             break;
                     }
 
@@ -1165,7 +1165,7 @@ namespace MileLix.Launcher
                     {
                         key?.SetValue(name, value, kind);
                     }
-                    Log(string.Format("[Env] Restored HKCU\\{0}\\{1}={2}", keyPath, name, token2));
+                    Log(string.Format("[Env] Restored HKCU\\{0}\\{1}={2}", keyPath, name, valueToken));
                 }
                 catch (Exception ex)
                 {

@@ -331,8 +331,8 @@ namespace MileLix.Launcher
                     CoreWebView2HostResourceAccessKind.Allow);
                 // Cache-bust on every launch: the query string forces a fresh fetch.
                 long uiBuild = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                // The UI host name is used only here and in the trust check, so both must name the
-                // same origin.
+                // UiHostName is shared by the folder mapping above, this navigation, the trust
+                // check and the new-window check, so all of them name one origin.
                 _webView2.CoreWebView2.Navigate($"https://{UiHostName}/index.html?v={uiBuild}");
             }
             else

@@ -12,7 +12,8 @@ namespace MileLix.Launcher
     /// the units and the rounding can never drift apart. The contract:
     ///   - does not change grading, catalog discovery, UI state or any message shape;
     ///   - writes plain text lines into grading.log and nothing else (no new file, no stream);
-    ///   - every value reads "ms=" and nothing else, so one parser can sweep every line.
+    ///   - every duration is written in whole milliseconds, as space-separated key=value fields,
+    ///     so one parser can sweep every line.
     /// </summary>
     internal static class PerfLog
     {
