@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using MileLix.Contracts.DTOs;
 using MileLix.Contracts.Enums;
 using MileLix.Contracts.Interfaces;
+using MileLix.ExamEngine.Ooxml;
 
 namespace MileLix.ExamEngine.Validators
 {
@@ -249,7 +250,7 @@ namespace MileLix.ExamEngine.Validators
                 headers = detected?.Headers;
                 if (headers != null)
                 {
-                    int shift = FirstColumnOf(dataAddress) - FirstColumnOf(detected.DataAddress);
+                    int shift = (A1Range.Parse(dataAddress)?.Column1 ?? 1) - (A1Range.Parse(detected.DataAddress)?.Column1 ?? 1);
                     headers = shift >= 0
                         ? headers.Skip(shift).ToList()
                         : Enumerable.Repeat<string>(null, -shift).Concat(headers).ToList();
@@ -262,17 +263,6 @@ namespace MileLix.ExamEngine.Validators
             headers = detected.Headers;
             dataAddress = detected.DataAddress;
             return null;
-        }
-
-        /// <summary>First column number of an A1 range address (1 when none can be read).</summary>
-        private static int FirstColumnOf(string address)
-        {
-            Match match = Regex.Match(address ?? string.Empty, @"(?<![A-Za-z])\$?([A-Za-z]{1,3})\$?\d+");
-            if (!match.Success) return 1;
-            int column = 0;
-            foreach (char ch in match.Groups[1].Value.ToUpperInvariant())
-                column = column * 26 + (ch - 'A' + 1);
-            return column;
         }
 
         /// <summary>First row number of an A1 range address (1 when none can be read).</summary>
