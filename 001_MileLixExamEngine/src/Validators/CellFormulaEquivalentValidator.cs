@@ -315,10 +315,10 @@ namespace MileLix.ExamEngine.Validators
                 {
                     // Partial credit applies only when the rule allows it and the expectation does
                     // not explicitly set allowPartialCredit to false. A missing key counts as
-                    // allowed.
+                    // allowed. A formula that only gives the right result earns half the points.
                     if (rule.AllowPartialCredit && ValidatorBase.GetAdditionalNullableBool(rule.Expected, "allowPartialCredit") != false)
                     {
-                        return Partial(rule, rule.Points, $"Cell {cellRef} value '{cellValue}' matches expected result (formula differs: '{actualFormula}').",
+                        return Partial(rule, rule.Points / 2, $"Cell {cellRef} value '{cellValue}' matches expected result (formula differs: '{actualFormula}').",
                             $"Expected formula: {expectedText}");
                     }
 

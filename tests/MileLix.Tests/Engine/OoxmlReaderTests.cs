@@ -8,7 +8,7 @@ using Xunit;
 namespace MileLix.Tests.Engine
 {
     /// <summary>
-    /// A workbook with three sheets: Sales (a frozen header row, 1.5 in B2, page setup, header/footer, print area and titles,
+    /// A workbook with three sheets: Sales (a frozen header row, 1.5 in B2 and its total in B3, page setup, header/footer, print area and titles,
     /// table "Sales" with a filter and a totals row), Data (a filter range and the query table "Scores", which
     /// shows no filter buttons) and Old (hidden, nothing set).
     /// </summary>
@@ -24,7 +24,7 @@ namespace MileLix.Tests.Engine
                     + "<definedName name=\"_xlnm.Print_Area\" localSheetId=\"1\">Data!$C$3:$F$9</definedName></definedNames>",
                 ("Sales", "<sheetPr><pageSetUpPr fitToPage=\"1\"/></sheetPr>"
                     + "<sheetViews><sheetView showGridLines=\"0\" zoomScale=\"120\" workbookViewId=\"0\"><pane ySplit=\"1\" topLeftCell=\"A2\" state=\"frozen\"/></sheetView></sheetViews>"
-                    + "<sheetData><row r=\"1\">" + Text("A1", "Region") + Text("B1", "Amount") + "</row><row r=\"2\"><c r=\"B2\"><v>1.5</v></c></row></sheetData>"
+                    + "<sheetData><row r=\"1\">" + Text("A1", "Region") + Text("B1", "Amount") + "</row><row r=\"2\"><c r=\"B2\"><v>1.5</v></c></row><row r=\"3\"><c r=\"B3\"><f>SUBTOTAL(109,Sales[Amount])</f><v>1.5</v></c></row></sheetData>"
                     + "<printOptions horizontalCentered=\"1\" gridLines=\"1\"/>"
                     + "<pageMargins left=\"0.25\" right=\"0.25\" top=\"0.75\" bottom=\"0.75\" header=\"0.3\" footer=\"0.3\"/>"
                     + "<pageSetup paperSize=\"9\" orientation=\"landscape\" fitToWidth=\"1\" fitToHeight=\"0\" pageOrder=\"overThenDown\" "

@@ -64,6 +64,16 @@ namespace MileLix.Tests.Engine
             Assert.Contains(evidence, graded.Evidence);
         }
 
+        [Fact]
+        public void CellFormulaEquivalent_GivesHalfThePointsWhenOnlyTheResultMatches()
+        {
+            var graded = Grade("ExcelCellFormulaEquivalent", new ValidatorTarget { Worksheet = "Sales", CellReference = "B3" },
+                "{'formula':'=SUM(B2)','value':1.5}", true);
+
+            Assert.True(GradeResult.Partial == graded.Result, graded.Result + ": " + graded.Evidence);
+            Assert.Equal(2, graded.PointsEarned);
+        }
+
         private TaskResult Grade(string type, ValidatorTarget target, string expected, bool partial)
         {
             var rule = new ValidatorRule
