@@ -25,9 +25,10 @@ namespace MileLix.Launcher.ExcelBridge
 
                 string firstCol = ColumnLetter(scan.FirstColumn);
                 string lastCol = ColumnLetter(scan.LastColumn);
-                // When no header row was found (HeaderRow below 1), the full table starts at the
-                // first data row instead.
-                int tableStartRow = scan.HeaderRow >= 1 ? scan.HeaderRow : scan.FirstDataRow;
+                // A table shown without its header row starts at its first data row: its HeaderRow
+                // is the row above it. A used range without a detected header keeps its first row.
+                int tableStartRow = scan.HeaderRow >= 1 && (scan.HeaderDetected || scan.TableName == null)
+                    ? scan.HeaderRow : scan.FirstDataRow;
 
                 return new DataRegionInfo
                 {
