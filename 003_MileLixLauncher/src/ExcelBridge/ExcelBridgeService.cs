@@ -139,7 +139,8 @@ namespace MileLix.Launcher.ExcelBridge
             }
         }
 
-        public void CloseWorkbook(bool save)
+        /// <summary>True when the workbook is closed, or none was open; false when Excel would not close or save it.</summary>
+        public bool CloseWorkbook(bool save)
         {
             object wb = null;
             try
@@ -147,10 +148,11 @@ namespace MileLix.Launcher.ExcelBridge
                 wb = GetProjectWorkbook();
                 // Close is skipped when no workbook is active, so the call then does nothing.
                 if (wb != null) ((dynamic)wb).Close(save);
+                return true;
             }
             catch (Exception)            // never let Excel crash the host
             {
-                // Best-effort close only.
+                return false;
             }
             finally
             {
@@ -158,17 +160,20 @@ namespace MileLix.Launcher.ExcelBridge
             }
         }
 
-        public void SaveWorkbook()
+        /// <summary>True when the workbook was saved; false when none is open or Excel could not save it.</summary>
+        public bool SaveWorkbook()
         {
             object wb = null;
             try
             {
                 wb = GetProjectWorkbook();
-                if (wb != null) ((dynamic)wb).Save();
+                if (wb == null) return false;
+                ((dynamic)wb).Save();
+                return true;
             }
             catch (Exception)            // never let Excel crash the host
             {
-                // Best-effort save only.
+                return false;
             }
             finally
             {

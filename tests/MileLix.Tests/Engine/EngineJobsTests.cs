@@ -155,6 +155,23 @@ namespace MileLix.Tests.Engine
             Assert.Contains("contains '6'", result.TaskResults[1].Evidence);
         }
 
+        [Fact]
+        public void Bridge_SaveAndCloseReportAWorkbookExcelCannotSave()
+        {
+            var excel = new Microsoft.Office.Interop.Excel.Application();
+            try
+            {
+                var path = SampleBook.Save(_dir.Path);
+                excel.Workbooks.Open(path, ReadOnly: true);
+                var bridge = new MileLix.Launcher.ExcelBridge.ExcelBridgeService(excel) { ProjectWorkbookName = Path.GetFileName(path) };
+
+                Assert.False(bridge.SaveWorkbook());
+                Assert.False(bridge.CloseWorkbook(true));
+                Assert.True(bridge.CloseWorkbook(false));
+            }
+            finally { excel.Quit(); }
+        }
+
         // 5 of 6 points in each project: 833 of 1000, or 417 of 500.
         [Theory]
         [InlineData(@"""maxScore"":500,""passingScore"":450,", 417, false)]
